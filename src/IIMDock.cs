@@ -258,7 +258,7 @@ namespace InternalInstantMessenger
 			string sCurrentName = current.ProcessName;
 
 			//see if there is another process with this name that is running
-			if(Process.GetProcessesByName(sCurrentName).Length > 1)
+			if(Process.GetProcessesByName(sCurrentName).Length > 1 || CountCopiesOnProc(sCurrentName) > 1)
 			{
 				MessageBox.Show("The application is already running.", "Whoops", MessageBoxButtons.OK,MessageBoxIcon.Error);
 				Application.ExitThread();
@@ -270,6 +270,44 @@ namespace InternalInstantMessenger
 
 		}
 
+
+		/// <summary>
+		/// Under Mono every copy's process is named after the runtime (mono-sgen), not after the
+		/// program, so copies are counted by the program named on their command line in /proc.
+		/// Where there is no /proc this counts none.
+		/// </summary>
+		private static int CountCopiesOnProc(string name)
+		{
+			int copies = 0;
+			if(!System.IO.Directory.Exists("/proc"))
+			{
+				return copies;
+			}
+			foreach(string dir in System.IO.Directory.GetDirectories("/proc"))
+			{
+				int pid;
+				if(!int.TryParse(System.IO.Path.GetFileName(dir), out pid))
+				{
+					continue; // self and thread-self are the current process again
+				}
+				try
+				{
+					foreach(string arg in System.IO.File.ReadAllText(dir + "/cmdline").Split('\0'))
+					{
+						if(arg.EndsWith(".exe") && System.IO.Path.GetFileNameWithoutExtension(arg).Equals(name))
+						{
+							copies++;
+							break;
+						}
+					}
+				}
+				catch(Exception)
+				{
+					// the process has ended, or its command line can't be read
+				}
+			}
+			return copies;
+		}
 
 		private void IIMIcon_DoubleClick(object sender, EventArgs e)
 		{
@@ -699,26 +737,30 @@ namespace InternalInstantMessenger
 		}
 
 		/// <summary>
-		/// These menu items broadcast a status with the screen name as payload. They do not change
-		/// iimc.Me.Status here.
+		/// These menu items set iimc.Me.Status, which ping answers and the conversation windows
+		/// read, then broadcast it with the screen name as payload.
 		/// </summary>
 		private void Status_Away_MenuItem_Click(object sender, System.EventArgs e)
 		{
+			iimc.Me.Status = StatusLevel.Away;
 			iimc.BroadcastStatusUpdate(UpdateType.Away, iimc.Me.ScreenName);
 		}
 
 		private void Status_Busy_MenuItem_Click(object sender, System.EventArgs e)
 		{
+			iimc.Me.Status = StatusLevel.Busy;
 			iimc.BroadcastStatusUpdate(UpdateType.Busy, iimc.Me.ScreenName);
 		}
 
 		private void Status_Online_MenuItem_Click(object sender, System.EventArgs e)
 		{
+			iimc.Me.Status = StatusLevel.Online;
 			iimc.BroadcastStatusUpdate(UpdateType.Online, iimc.Me.ScreenName);
 		}
 
 		private void Status_Offline_MenuItem_Click(object sender, System.EventArgs e)
 		{
+			iimc.Me.Status = StatusLevel.Offline;
 			iimc.BroadcastStatusUpdate(UpdateType.Offline, iimc.Me.ScreenName);
 		}
 
