@@ -1,0 +1,135 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace InternalInstantMessenger.Tests
+{
+	/// <summary>
+	/// The one running copy of the program that the whole test run shares: the listeners bind
+	/// fixed ports. It is started as a user starts it for the first time, in a folder of its own.
+	/// </summary>
+	public static class App
+	{
+		public static IIMDock Dock;
+		public static IIMController Iimc;
+		public static string FirstRunMessage;
+		public static string Folder;
+
+		private static bool started;
+
+		/// <summary>Starts the copy once; every test class calls it first.</summary>
+		public static void Start()
+		{
+			lock(typeof(App))
+			{
+				if(started)
+					return;
+				started = true;
+				StartFirstRun();
+			}
+		}
+
+		private static void StartFirstRun()
+		{
+			Folder = Path.Combine(Path.GetTempPath(), "iim-tests-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Folder);
+			Environment.CurrentDirectory = Folder;
+			Environment.SetEnvironmentVariable("USERNAME", "iimtest");
+
+			ManualResetEvent ready = new ManualResetEvent(false);
+			Thread ui = new Thread(() => { Dock = new IIMDock(); ready.Set(); Application.Run(Dock); });
+			ui.SetApartmentState(ApartmentState.STA);
+			ui.IsBackground = true;
+			ui.Start();
+
+			FirstRunMessage = CloseMessageBox();
+			OptionsForm options = (OptionsForm)WaitForForm(f => f is OptionsForm);
+			options.Invoke((Action)(() =>
+			{
+				((TextBox)Field(options, "ScreenNameTextBox")).Text = "Tester";
+				((TextBox)Field(options, "UserNameTextBox")).Text = "tester";
+				Call(options, "OKButton_Click", null, EventArgs.Empty);
+			}));
+			ready.WaitOne();
+			Iimc = (IIMController)Field(Dock, "iimc");
+			Dock.Invoke((Action)(() => { }));
+		}
+
+		public static void Ui(Action action)
+		{
+			Dock.Invoke(action);
+		}
+
+		/// <summary>Starts an action on the dock's thread without waiting, for one that opens a modal dialog.</summary>
+		public static void UiAsync(Action action)
+		{
+			Dock.BeginInvoke(action);
+		}
+
+		public static object Field(object target, string name)
+		{
+			return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+		}
+
+		public static object Call(object target, string name, params object[] args)
+		{
+			return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+		}
+
+		public static bool WaitUntil(Func<bool> condition, int milliseconds = 5000)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+			while(DateTime.Now < end)
+			{
+				if(condition())
+					return true;
+				Thread.Sleep(50);
+			}
+			return condition();
+		}
+
+		public static Form WaitForForm(Func<Form, bool> match)
+		{
+			Form found = null;
+			Assert.True(WaitUntil(() =>
+			{
+				try
+				{
+					foreach(Form f in Application.OpenForms)
+						if(match(f) && f.Visible)
+							found = f;
+				}
+				catch(InvalidOperationException)
+				{
+					// the list changed while it was read
+				}
+				return found != null;
+			}), "no such window opened");
+			return found;
+		}
+
+		/// <summary>Waits for a message box, closes it and returns its text.</summary>
+		public static string CloseMessageBox()
+		{
+			Form box = WaitForForm(f => f.GetType().Name == "MessageBoxForm");
+			string text = (string)Field(box, "msgbox_text");
+			box.Invoke((Action)(() => box.Close()));
+			WaitUntil(() => !box.Visible);
+			return text;
+		}
+
+		public static ClientInfo Friend(string screenName, string ip, StatusLevel status)
+		{
+			ClientInfo c = new ClientInfo(screenName, screenName.ToLower(), "localhost", ip, "", status, Guid.NewGuid());
+			Iimc.FriendsList.Add(c);
+			Ui(() => Dock.RefreshFriendsListBox());
+			return c;
+		}
+	}
+}
