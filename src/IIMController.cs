@@ -469,6 +469,8 @@ namespace InternalInstantMessenger
 		/// </summary>
 		public void ShutdownListeners()
 		{
+			cdls.Stop = true;
+			csuls.Stop = true;
 			cdals = null;
 			cdls = null;
 			mls = null;

@@ -581,7 +581,7 @@ namespace InternalInstantMessenger
 			iimc.ShutdownListeners();
 
 			//close this form
-			Application.Exit();
+			Application.ExitThread();
 		}
 
 

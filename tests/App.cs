@@ -19,6 +19,7 @@ namespace InternalInstantMessenger.Tests
 		public static IIMDock Dock;
 		public static IIMController Iimc;
 		public static string FirstRunMessage;
+		public static string FirstTitle;
 		public static string Folder;
 
 		private static bool started;
@@ -58,7 +59,9 @@ namespace InternalInstantMessenger.Tests
 			}));
 			ready.WaitOne();
 			Iimc = (IIMController)Field(Dock, "iimc");
-			Dock.Invoke((Action)(() => { }));
+			Dock.Invoke((Action)(() => FirstTitle = Dock.Text));
+			// as Exit does, so the runtime can end the listeners' threads when the run ends
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) => Iimc.ShutdownListeners();
 		}
 
 		public static void Ui(Action action)
@@ -121,6 +124,36 @@ namespace InternalInstantMessenger.Tests
 			string text = (string)Field(box, "msgbox_text");
 			box.Invoke((Action)(() => box.Close()));
 			WaitUntil(() => !box.Visible);
+			return text;
+		}
+
+		/// <summary>Clicks a dock toolbar button; asynchronously, since most open a dialog.</summary>
+		public static void Toolbar(string button)
+		{
+			UiAsync(() => Call(Dock, "IIMDockToolBar_ButtonClick", Field(Dock, "IIMDockToolBar"),
+				new ToolBarButtonClickEventArgs((ToolBarButton)Field(Dock, button))));
+		}
+
+		/// <summary>Selects the friend's line in the dock, or none.</summary>
+		public static void Select(ClientInfo friend)
+		{
+			Ui(() =>
+			{
+				foreach(ListViewItem item in ((ListView)Field(Dock, "FriendsList")).Items)
+					item.Selected = friend != null && (Guid)item.Tag == friend.GUID;
+			});
+		}
+
+		/// <summary>Calls a form's handler on the form's own thread.</summary>
+		public static void Click(Form form, string handler)
+		{
+			form.Invoke((Action)(() => Call(form, handler, null, EventArgs.Empty)));
+		}
+
+		public static string History(ConversationForm form)
+		{
+			string text = null;
+			form.Invoke((Action)(() => text = ((RichTextBox)Field(form, "ConversationDisplayBox")).Text));
 			return text;
 		}
 
