@@ -717,11 +717,11 @@ namespace InternalInstantMessenger
 					//Move to the first tag
 					if (reader.MoveToContent() == XmlNodeType.Element) 
 					{
-						//If its the open tag and this isn't the first record
-						//Add the new record to the friends list
+						//If its the open tag and the last record is already in the friends list
+						//start a new record
 						if(reader.Name == "ClientInfo")
 						{
-							if(!c.ScreenName.Equals("") && !c.UserName.Equals("") && !c.PasswordHash.Equals("")&&!c.ComputerName.Equals(""))
+							if(friendsList.Contains(c))
 								c=new ClientInfo();
 						}
 						//Set the ClientInfo appropriately	

@@ -174,5 +174,217 @@ namespace InternalInstantMessenger.Tests
 			Assert.DoesNotContain(App.Iimc.Me, other.Members.Cast<ClientInfo>());
 			App.Iimc.RemoveConversation(other);
 		}
+
+		/// <summary>A friend that is this copy itself, so its own broadcasts update it.</summary>
+		private static ClientInfo Self()
+		{
+			ClientInfo self = new ClientInfo("Self", "self", "localhost", "127.0.0.1", "", StatusLevel.Offline, App.Iimc.Me.GUID);
+			App.Iimc.FriendsList.Add(self);
+			App.Ui(() => App.Dock.RefreshFriendsListBox());
+			return self;
+		}
+
+		private static void Forget(ClientInfo friend)
+		{
+			App.Iimc.FriendsList.Remove(friend);
+			App.Ui(() => App.Dock.RefreshFriendsListBox());
+		}
+
+		private static int IconOf(ClientInfo friend)
+		{
+			int index = -1;
+			App.Ui(() =>
+			{
+				foreach(ListViewItem item in ((ListView)App.Field(App.Dock, "FriendsList")).Items)
+					if((Guid)item.Tag == friend.GUID)
+						index = item.ImageIndex;
+			});
+			return index;
+		}
+
+		[Fact]
+		public void MyStatus_BusyIsSetBroadcastAndAnsweredToPings()
+		{
+			ClientInfo self = Self();
+			try
+			{
+				App.Ui(() => ((MenuItem)App.Field(App.Dock, "Status_Busy_MenuItem")).PerformClick());
+				Assert.Equal(StatusLevel.Busy, App.Iimc.Me.Status);
+				Assert.True(App.WaitUntil(() => self.Status == StatusLevel.Busy && IconOf(self) == 1));
+
+				self.Status = StatusLevel.Offline;
+				App.Iimc.Ping();
+				Assert.True(App.WaitUntil(() => self.Status == StatusLevel.Busy));
+			}
+			finally
+			{
+				App.Ui(() => ((MenuItem)App.Field(App.Dock, "Status_Online_MenuItem")).PerformClick());
+				Forget(self);
+			}
+		}
+
+		[Fact]
+		public void PeerStatusRefresh_MarksOfflineThenTakesTheAnswers()
+		{
+			ClientInfo self = Self();
+			ClientInfo unresolved = App.Friend("Unresolved", "0.0.0.0", StatusLevel.Online);
+			try
+			{
+				self.Status = StatusLevel.Away;
+				App.Toolbar("RequestStatusUpdateToolbarButton");
+				Assert.True(App.WaitUntil(() => unresolved.Status == StatusLevel.Offline));
+				Assert.True(App.WaitUntil(() => self.Status == StatusLevel.Online && IconOf(self) == 3));
+
+				// the minute's ping resolves a friend's name when it has no address
+				App.Call(App.Dock, "OnRefreshTimer", null, null);
+				Assert.Equal("127.0.0.1", unresolved.ComputerIP);
+			}
+			finally
+			{
+				Forget(self);
+			}
+		}
+
+		[Fact]
+		public void RemoveFriend_RemovesTheSelectedOneOrAsksForOne()
+		{
+			ClientInfo friend = App.Friend("Leaving", "127.0.0.1", StatusLevel.Online);
+			App.Select(null);
+			App.Toolbar("EditFriendsListToolbarButton");
+			Assert.Equal("Please highlight a contact then press delete.", App.CloseMessageBox());
+			Assert.Contains(friend, App.Iimc.FriendsList.Cast<ClientInfo>());
+
+			App.Select(friend);
+			App.Toolbar("EditFriendsListToolbarButton");
+			Assert.True(App.WaitUntil(() => !App.Iimc.FriendsList.Contains(friend)));
+			Assert.Equal(-1, IconOf(friend));
+		}
+
+		[Fact]
+		public void FriendsKept_SavedFriendsLoadBackOfflineAndApart()
+		{
+			ArrayList kept = new ArrayList(App.Iimc.FriendsList);
+			try
+			{
+				App.Iimc.FriendsList.Clear();
+				ClientInfo ann = App.Friend("Ann", "127.0.0.1", StatusLevel.Online);
+				ClientInfo ben = App.Friend("Ben", "127.0.0.1", StatusLevel.Busy);
+				App.Iimc.SaveFriends();
+				App.Iimc.FriendsList.Clear();
+				App.Iimc.LoadFriends();
+
+				Assert.Equal(new[] { "Ann", "Ben" }, App.Iimc.FriendsList.Cast<ClientInfo>().Select(c => c.ScreenName));
+				Assert.Equal(new[] { ann.GUID, ben.GUID }, App.Iimc.FriendsList.Cast<ClientInfo>().Select(c => c.GUID));
+				Assert.All(App.Iimc.FriendsList.Cast<ClientInfo>(), c =>
+				{
+					Assert.Equal(StatusLevel.Offline, c.Status);
+					Assert.Equal("127.0.0.1", c.ComputerIP);
+				});
+			}
+			finally
+			{
+				App.Iimc.FriendsList.Clear();
+				App.Iimc.FriendsList.AddRange(kept);
+			}
+		}
+
+		[Fact]
+		public void DockWindow_HidesShowsStaysOnTopAndKeepsItsSettings()
+		{
+			App.Ui(() =>
+			{
+				((MenuItem)App.Field(App.Dock, "Hide_MenuItem")).PerformClick();
+				Assert.False(App.Dock.Visible);
+				((MenuItem)App.Field(App.Dock, "Show_MenuItem")).PerformClick();
+				Assert.True(App.Dock.Visible);
+				App.Dock.Close();
+			});
+			App.Ui(() =>
+			{
+				Assert.False(App.Dock.Visible);
+				Assert.False(App.Dock.IsDisposed);
+				((MenuItem)App.Field(App.Dock, "Show_MenuItem")).PerformClick();
+				((MenuItem)App.Field(App.Dock, "AlwaysOnTop_MenuItem")).PerformClick();
+				Assert.True(App.Dock.TopMost);
+				Assert.False(((MenuItem)App.Field(App.Dock, "menuItem7")).Enabled);
+
+				App.Dock.Left = 40;
+				App.Iimc.SafeMode = true;
+				App.Call(App.Dock, "SaveFormSettings");
+				((MenuItem)App.Field(App.Dock, "AlwaysOnTop_MenuItem")).PerformClick();
+				App.Dock.Left = 90;
+				App.Iimc.SafeMode = false;
+				App.Call(App.Dock, "LoadFormSettings");
+				Assert.Equal(40, App.Dock.Left);
+				Assert.True(App.Dock.TopMost);
+				Assert.True(App.Iimc.SafeMode);
+
+				App.Iimc.SafeMode = false;
+				App.Dock.TopMost = false;
+				App.Dock.Left = 0;
+			});
+		}
+
+		[Fact]
+		public void ConversationExtras_FontKeptEmoticonReplacedKeysForwarded()
+		{
+			ClientInfo friend = App.Friend("Fonts", "127.0.0.1", StatusLevel.Online);
+			ConversationForm form = OpenConversationWith(friend);
+			RichTextBox input = (RichTextBox)App.Field(form, "MessageInputBox");
+			form.Invoke((Action)(() =>
+			{
+				App.Call(form, "ConversationDisplayBox_KeyDown", null, new KeyEventArgs(Keys.K));
+				Assert.Equal("K", input.Text);
+
+				// typed one key at a time
+				input.Text = "hi ";
+				input.Select(3, 0);
+				input.SelectedText = ":";
+				input.SelectedText = ")";
+			}));
+			Assert.True(App.WaitUntil(() => !input.Text.Contains(":)")));
+			Assert.Contains("hi ", input.Text);
+
+			form.Invoke((Action)(() =>
+			{
+				input.Font = new System.Drawing.Font(input.Font.FontFamily, 14f);
+				input.ForeColor = System.Drawing.Color.Red;
+				form.Close();
+			}));
+			ConversationForm next = OpenConversationWith(friend);
+			RichTextBox nextInput = (RichTextBox)App.Field(next, "MessageInputBox");
+			Assert.Equal(14f, nextInput.Font.Size);
+			Assert.Equal("Red", nextInput.ForeColor.Name);
+			next.Invoke((Action)(() =>
+			{
+				nextInput.Font = input.Font;
+				nextInput.ForeColor = System.Drawing.Color.Black;
+				next.Close();
+			}));
+		}
+
+		[Fact]
+		public void FriendTooltip_SaysWhoAndWhere()
+		{
+			ClientInfo friend = App.Friend("Tip", "127.0.0.1", StatusLevel.Online);
+			App.Select(friend);
+			App.Ui(() => App.Call(App.Dock, "FriendsList_SelectedIndexChanged", null, EventArgs.Empty));
+			App.Ui(() => Assert.Equal("Tip is tip on localhost at 127.0.0.1",
+				((ToolTip)App.Field(App.Dock, "ContactToolTip")).GetToolTip((Control)App.Field(App.Dock, "FriendsList"))));
+		}
+
+		[Fact]
+		public void ChooseAddress_TheFirstOfSeveralIsPreselected()
+		{
+			IPHostEntry host = new IPHostEntry();
+			host.AddressList = new IPAddress[] { IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.2") };
+			string chosen = null;
+			Thread asking = new Thread(() => chosen = IIMController.AskForIPAddress(host));
+			asking.SetApartmentState(ApartmentState.STA);
+			asking.Start();
+			App.Click(App.WaitForForm(f => f is IPQueryForm), "button1_Click");
+			Assert.True(asking.Join(5000));
+			Assert.Equal("127.0.0.1", chosen);
+		}
 	}
 }
