@@ -64,7 +64,13 @@ namespace InternalInstantMessenger
 
 		public void ProcessNewlyDiscoveredPeers( object sender, Event e )
 		{
-            
+			// answers arrive on the listener's thread: the form's own thread lists them
+			if( this.InvokeRequired )
+			{
+				this.Invoke( new ListenServer.NewArrival( ProcessNewlyDiscoveredPeers ), new object[] { sender, e } );
+				return;
+			}
+
 
 			try
 			{

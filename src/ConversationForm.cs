@@ -211,6 +211,13 @@ namespace InternalInstantMessenger
 		
 		public void ProcessNewMessage(MessageInfo message)
 		{
+			//messages arrive on the listener's thread: the window's own thread shows them
+			if(this.InvokeRequired)
+			{
+				this.Invoke(new Action<MessageInfo>(ProcessNewMessage), new object[] { message });
+				return;
+			}
+
 
 			if(message.Multi)
 			{
@@ -258,6 +265,12 @@ namespace InternalInstantMessenger
 
 		public void RemoveMember(ClientInfo member)
 		{
+			if(this.InvokeRequired)
+			{
+				this.Invoke(new Action<ClientInfo>(RemoveMember), new object[] { member });
+				return;
+			}
+
 			log.Debug("Remove member = " + member.UserName);
 			int i =0;
 			foreach(ClientInfo memui in members)

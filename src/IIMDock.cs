@@ -541,6 +541,8 @@ namespace InternalInstantMessenger
 			refreshTimer = new System.Timers.Timer(60000); //60 sec or 1 minutes
 			//stuff that shit in the approp. hanbdle
 			refreshTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnRefreshTimer);
+			//on the form's thread, since it changes the friends list
+			refreshTimer.SynchronizingObject = this;
 			//start that sucker up!
 			refreshTimer.Start();
 			//start the users status timer
@@ -733,7 +735,8 @@ namespace InternalInstantMessenger
 
 		private void BroadcastStatusUpdateReceived(object sender, Event e)
 		{
-			this.RefreshFriendsListBox();
+			//the listener's thread hands the list over to the form's thread
+			this.BeginInvoke(new MethodInvoker(this.RefreshFriendsListBox));
 		}
 
 		/// <summary>

@@ -1,12 +1,13 @@
 using System;
 using System.Reflection;
+using System.Threading;
 using log4net;
 
 namespace InternalInstantMessenger
 {
 	/// <summary>
-	/// Plays the new-message sound. A missing file or no sound device is logged, never thrown,
-	/// so a new conversation window still opens.
+	/// Plays the new-message sound on a thread of its own. A missing file or no sound device is
+	/// logged there, never thrown, so a new conversation window still opens.
 	/// </summary>
 	public class SoundPlayer
 	{
@@ -14,14 +15,19 @@ namespace InternalInstantMessenger
 
 		public static void Play(string file)
 		{
-			try
+			Thread player = new Thread(() =>
 			{
-				new System.Media.SoundPlayer(file).Play();
-			}
-			catch(Exception e)
-			{
-				log.Error("Exception while playing " + file, e);
-			}
+				try
+				{
+					new System.Media.SoundPlayer(file).PlaySync();
+				}
+				catch(Exception e)
+				{
+					log.Error("Exception while playing " + file, e);
+				}
+			});
+			player.IsBackground = true;
+			player.Start();
 		}
 	}
 }

@@ -236,7 +236,7 @@ namespace InternalInstantMessenger.Tests
 				Assert.True(App.WaitUntil(() => self.Status == StatusLevel.Online && IconOf(self) == 3));
 
 				// the minute's ping resolves a friend's name when it has no address
-				App.Call(App.Dock, "OnRefreshTimer", null, null);
+				App.Ui(() => App.Call(App.Dock, "OnRefreshTimer", null, null));
 				Assert.Equal("127.0.0.1", unresolved.ComputerIP);
 			}
 			finally

@@ -1,0 +1,159 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace InternalInstantMessenger.Tests
+{
+	/// <summary>The rules that the jobs rest on.</summary>
+	public class RuleTests
+	{
+		public RuleTests()
+		{
+			App.Start();
+		}
+
+		[Fact]
+		public void Settings_EachKindComesBackAsItselfAndMissingOnesAsTheDefault()
+		{
+			string section = "Test" + Guid.NewGuid().ToString("N");
+			CSettings saved = new CSettings(true);
+			saved.SaveSetting("IIM", section, "Int", 42);
+			saved.SaveSetting("IIM", section, "Double", 0.75);
+			saved.SaveSetting("IIM", section, "Bool", true);
+			saved.SaveSetting("IIM", section, "String", "Blue");
+
+			CSettings read = new CSettings(true);
+			Assert.Equal(42, read.GetSetting("IIM", section, "Int", 0));
+			Assert.Equal(0.75, read.GetSetting("IIM", section, "Double", 1.0));
+			Assert.True(read.GetSetting("IIM", section, "Bool", false));
+			Assert.Equal("Blue", read.GetSetting("IIM", section, "String", "Black"));
+			Assert.Equal(7, read.GetSetting("IIM", section, "Never", 7));
+			Assert.Equal("x", read.GetSetting("IIM", "No" + section, "Never", "x"));
+		}
+
+		[Fact]
+		public void StatusDatagram_TheListenerReadsWhatTheBroadcastWrites()
+		{
+			// a friend that is this copy itself
+			ClientInfo self = new ClientInfo("Self", "self", "localhost", "", "", StatusLevel.Offline, App.Iimc.Me.GUID);
+			App.Iimc.FriendsList.Add(self);
+			try
+			{
+				App.Iimc.BroadcastStatusUpdate(UpdateType.Away, "Tester");
+				Assert.True(App.WaitUntil(() => self.Status == StatusLevel.Away));
+				App.Iimc.BroadcastStatusUpdate(UpdateType.ScreenName, "New Name");
+				Assert.True(App.WaitUntil(() => self.ScreenName == "New Name"));
+				Assert.Equal(StatusLevel.Away, self.Status);
+			}
+			finally
+			{
+				App.Iimc.FriendsList.Remove(self);
+			}
+		}
+
+		[Fact]
+		public void Packetizer_AssemblesAMessageThatArrivesInPieces()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			sender.Connect((IPEndPoint)listener.LocalEndpoint);
+			Socket receiver = listener.AcceptSocket();
+			listener.Stop();
+
+			byte[] body = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+			byte[] received = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			TcpPacketizer packetizer = new TcpPacketizer(receiver);
+			packetizer.BeginReceive(ar => { received = packetizer.EndReceive(ar); done.Set(); }, null);
+
+			byte[] length = BitConverter.GetBytes(body.Length);
+			foreach(byte[] piece in new[] { length.Take(1), length.Skip(1), body.Take(100), body.Skip(100) }.Select(p => p.ToArray()))
+			{
+				sender.Send(piece);
+				Thread.Sleep(100);
+			}
+			Assert.True(done.WaitOne(5000));
+			Assert.Equal(body, received);
+			sender.Close();
+			receiver.Close();
+		}
+
+		private static ConversationForm Open(Func<ConversationForm> make)
+		{
+			ConversationForm form = null;
+			App.Ui(() => { form = make(); form.Show(); });
+			App.Iimc.addConversation(form);
+			return form;
+		}
+
+		private static void Deliver(MessageInfo message)
+		{
+			App.Iimc.ProcessNewMessages(null, new Event(EventType.MessageEvent) { Payload = message });
+		}
+
+		private static void Close(ConversationForm form)
+		{
+			form.Invoke((Action)(() => form.Close()));
+		}
+
+		[Fact]
+		public void Routing_ByConversationThenBySenderElseANewWindow()
+		{
+			ClientInfo ada = new ClientInfo("Ada", "ada", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ClientInfo cy = new ClientInfo("Cy", "cy", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ArrayList members = new ArrayList { App.Iimc.Me, ada, cy };
+			ConversationForm withAda = Open(() => new ConversationForm(ada, App.Iimc.Me, Guid.NewGuid(), App.Iimc));
+			ConversationForm group = Open(() => new ConversationForm(members, App.Iimc.Me, Guid.NewGuid(), App.Iimc));
+
+			// by conversation: Ada writes to the group, not to her own window
+			Deliver(new MessageInfo("by id", members, ada, group.ConversationID, true, MessageType.Message));
+			Assert.Contains("Ada says:", App.History(group));
+			Assert.DoesNotContain("by id", App.History(withAda));
+
+			// by sender: Ada starts a new conversation, her open window takes it over
+			Guid fresh = Guid.NewGuid();
+			Deliver(new MessageInfo("by sender", App.Iimc.Me, ada, fresh, false, MessageType.Message));
+			Assert.Contains("by sender", App.History(withAda));
+			Assert.Equal(fresh, withAda.ConversationID);
+
+			// otherwise: a new window, opened as a dialog on the listener's thread
+			ClientInfo stranger = new ClientInfo("Stranger", "str", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			Guid other = Guid.NewGuid();
+			Thread listener = new Thread(() => Deliver(new MessageInfo("hello", App.Iimc.Me, stranger, other, false, MessageType.Message)));
+			listener.Start();
+			ConversationForm opened = (ConversationForm)App.WaitForForm(f => f is ConversationForm && ((ConversationForm)f).ConversationID == other);
+			Assert.Equal(stranger.GUID, opened.Target.GUID);
+			Assert.Contains("Stranger says:", App.History(opened));
+			Close(opened);
+			Assert.True(listener.Join(5000));
+
+			// a removal notice for no open conversation opens nothing
+			Deliver(new MessageInfo("", new ArrayList(), stranger, Guid.NewGuid(), true, MessageType.RemovalNotice));
+			Assert.Equal(2, App.Iimc.Conversations.Count);
+			Close(withAda);
+			App.Iimc.RemoveConversation(group);
+			Close(group);
+		}
+
+		[Fact]
+		public void Routing_ARemovalNoticeDropsTheMemberFromTheGroup()
+		{
+			ClientInfo ada = new ClientInfo("Ada", "ada", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ClientInfo cy = new ClientInfo("Cy", "cy", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ArrayList members = new ArrayList { App.Iimc.Me, ada, cy };
+			ConversationForm group = Open(() => new ConversationForm(members, App.Iimc.Me, Guid.NewGuid(), App.Iimc));
+
+			Deliver(new MessageInfo("", members, cy, group.ConversationID, true, MessageType.RemovalNotice));
+			Assert.Equal(new[] { App.Iimc.Me, ada }, group.Members.Cast<ClientInfo>());
+			Assert.Contains("Cy has left the conversation.", App.History(group));
+			App.Iimc.RemoveConversation(group);
+			Close(group);
+		}
+	}
+}
