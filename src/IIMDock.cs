@@ -88,7 +88,9 @@ namespace InternalInstantMessenger
 			{
 				CSettings settings = new CSettings(true);
 			
-			
+				//the saved bounds are pixels: scaling the form to its font when it loads would
+				//widen the dock again at every start
+				this.AutoScale = false;
 				this.desiredLeft = settings.GetSetting("IIM", "IIMDock", "Left", this.Left);
 				this.Left = this.desiredLeft;
 				this.desiredTop = settings.GetSetting("IIM", "IIMDock", "Top", this.Top);

@@ -20,6 +20,7 @@ namespace InternalInstantMessenger.Tests
 		public static IIMController Iimc;
 		public static string FirstRunMessage;
 		public static string FirstTitle;
+		public static int FirstWidth;
 		public static string Folder;
 
 		private static bool started;
@@ -43,6 +44,9 @@ namespace InternalInstantMessenger.Tests
 			Environment.CurrentDirectory = Folder;
 			Environment.SetEnvironmentVariable("USERNAME", "iimtest");
 
+			// the dock's width as a previous run left it
+			new CSettings(true).SaveSetting("IIM", "IIMDock", "Width", 200);
+
 			ManualResetEvent ready = new ManualResetEvent(false);
 			Thread ui = new Thread(() => { Dock = new IIMDock(); ready.Set(); Application.Run(Dock); });
 			ui.SetApartmentState(ApartmentState.STA);
@@ -59,7 +63,7 @@ namespace InternalInstantMessenger.Tests
 			}));
 			ready.WaitOne();
 			Iimc = (IIMController)Field(Dock, "iimc");
-			Dock.Invoke((Action)(() => FirstTitle = Dock.Text));
+			Dock.Invoke((Action)(() => { FirstTitle = Dock.Text; FirstWidth = Dock.Width; }));
 			// as Exit does, so the runtime can end the listeners' threads when the run ends
 			AppDomain.CurrentDomain.ProcessExit += (sender, e) => Iimc.ShutdownListeners();
 		}

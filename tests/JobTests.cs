@@ -291,6 +291,7 @@ namespace InternalInstantMessenger.Tests
 		[Fact]
 		public void DockWindow_HidesShowsStaysOnTopAndKeepsItsSettings()
 		{
+			Assert.Equal(200, App.FirstWidth);
 			App.Ui(() =>
 			{
 				((MenuItem)App.Field(App.Dock, "Hide_MenuItem")).PerformClick();
