@@ -104,6 +104,7 @@ namespace InternalInstantMessenger
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
+			NoAutoScale();
 
 			this.Text = target.ToString();
 			this.target = target;
@@ -127,6 +128,7 @@ namespace InternalInstantMessenger
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
+			NoAutoScale();
 			
 			this.Text = "";
 
@@ -148,6 +150,16 @@ namespace InternalInstantMessenger
 			this.iimc = iimc;
 		
 			LoadFormSettings();
+		}
+
+		/// <summary>
+		/// The window keeps the layout it was designed with. Scaling it to its font when it
+		/// loads misplaces the anchored controls of a window that starts minimized (a new
+		/// conversation from the network): its Send button ends up outside it.
+		/// </summary>
+		private void NoAutoScale()
+		{
+			this.AutoScale = false;
 		}
 
 		private void ResizeConversationDisplayBox()
@@ -211,13 +223,6 @@ namespace InternalInstantMessenger
 		
 		public void ProcessNewMessage(MessageInfo message)
 		{
-			//messages arrive on the listener's thread: the window's own thread shows them
-			if(this.InvokeRequired)
-			{
-				this.Invoke(new Action<MessageInfo>(ProcessNewMessage), new object[] { message });
-				return;
-			}
-
 
 			if(message.Multi)
 			{
@@ -265,12 +270,6 @@ namespace InternalInstantMessenger
 
 		public void RemoveMember(ClientInfo member)
 		{
-			if(this.InvokeRequired)
-			{
-				this.Invoke(new Action<ClientInfo>(RemoveMember), new object[] { member });
-				return;
-			}
-
 			log.Debug("Remove member = " + member.UserName);
 			int i =0;
 			foreach(ClientInfo memui in members)

@@ -42,6 +42,10 @@ namespace InternalInstantMessenger
 		private ClientStatusUpdateBroadcastListenServer csuls;
 		
 		
+		/// <summary> The thread that made this controller, which runs the conversation windows, and its message loop. </summary>
+		private System.Threading.Thread uiThread;
+		private System.Threading.SynchronizationContext ui;
+
 		/// <summary> The ArrayList of current peers on the network.</summary>
 		private ArrayList friendsList;
 		
@@ -139,6 +143,9 @@ namespace InternalInstantMessenger
 		{
 			me = new ClientInfo();
 			me.Status = StatusLevel.Online;
+
+			uiThread = System.Threading.Thread.CurrentThread;
+			ui = System.Threading.SynchronizationContext.Current;
 
 			conversations = new ArrayList();
 			friendsList = new ArrayList();
@@ -816,6 +823,12 @@ namespace InternalInstantMessenger
 		/// </summary>
 		public void ProcessNewMessages(Object sender, Event e)
 		{
+			//messages arrive on the listener's thread: the windows are shown and opened on their own
+			if(ui != null && System.Threading.Thread.CurrentThread != uiThread)
+			{
+				ui.Send(delegate { ProcessNewMessages(sender, e); }, null);
+				return;
+			}
 		
 			try
 			{

@@ -26,7 +26,7 @@ namespace InternalInstantMessenger.Tests
 			Assert.True(App.WaitUntil(() =>
 			{
 				foreach(ConversationForm c in App.Iimc.Conversations.ToArray())
-					if(c.Target == friend)
+					if(c.Target == friend && c.Visible)
 						form = c;
 				return form != null;
 			}));
@@ -380,11 +380,9 @@ namespace InternalInstantMessenger.Tests
 			IPHostEntry host = new IPHostEntry();
 			host.AddressList = new IPAddress[] { IPAddress.Parse("127.0.0.1"), IPAddress.Parse("127.0.0.2") };
 			string chosen = null;
-			Thread asking = new Thread(() => chosen = IIMController.AskForIPAddress(host));
-			asking.SetApartmentState(ApartmentState.STA);
-			asking.Start();
+			App.UiAsync(() => chosen = IIMController.AskForIPAddress(host));
 			App.Click(App.WaitForForm(f => f is IPQueryForm), "button1_Click");
-			Assert.True(asking.Join(5000));
+			Assert.True(App.WaitUntil(() => chosen != null));
 			Assert.Equal("127.0.0.1", chosen);
 		}
 	}

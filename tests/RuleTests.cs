@@ -122,20 +122,22 @@ namespace InternalInstantMessenger.Tests
 			Assert.Contains("by sender", App.History(withAda));
 			Assert.Equal(fresh, withAda.ConversationID);
 
-			// otherwise: a new window, opened as a dialog on the listener's thread
+			// otherwise: a new window, opened as a dialog on the windows' own thread
 			ClientInfo stranger = new ClientInfo("Stranger", "str", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
 			Guid other = Guid.NewGuid();
 			Thread listener = new Thread(() => Deliver(new MessageInfo("hello", App.Iimc.Me, stranger, other, false, MessageType.Message)));
 			listener.Start();
 			ConversationForm opened = (ConversationForm)App.WaitForForm(f => f is ConversationForm && ((ConversationForm)f).ConversationID == other);
 			Assert.Equal(stranger.GUID, opened.Target.GUID);
+			App.Ui(() => Assert.False(opened.InvokeRequired));
 			Assert.Contains("Stranger says:", App.History(opened));
 			Close(opened);
 			Assert.True(listener.Join(5000));
 
 			// a removal notice for no open conversation opens nothing
+			int open = App.Iimc.Conversations.Count;
 			Deliver(new MessageInfo("", new ArrayList(), stranger, Guid.NewGuid(), true, MessageType.RemovalNotice));
-			Assert.Equal(2, App.Iimc.Conversations.Count);
+			Assert.Equal(open, App.Iimc.Conversations.Count);
 			Close(withAda);
 			App.Iimc.RemoveConversation(group);
 			Close(group);
