@@ -81,16 +81,19 @@ namespace InternalInstantMessenger
 					rtf.Append(c);
 			}
 			rtf.Append('}');
-			AppendRtf(rtf.ToString());
+			this.Select(this.TextLength, 0);
+			this.SelectedRtf = rtf.ToString();
 		}
 
 		/// <summary>
-		/// Appends an RTF document at the end.
+		/// Appends an RTF document at the end. Mono draws the lines that follow such an insertion
+		/// on top of each other; taking the whole document back in lays them out again.
 		/// </summary>
 		public void AppendRtf(string rtf)
 		{
 			this.Select(this.TextLength, 0);
 			this.SelectedRtf = rtf;
+			this.Rtf = this.Rtf;
 		}
 
 		/// <summary>

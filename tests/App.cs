@@ -109,7 +109,7 @@ namespace InternalInstantMessenger.Tests
 				try
 				{
 					foreach(Form f in Application.OpenForms)
-						if(match(f) && f.Visible)
+						if(match(f) && f.Visible && f.IsHandleCreated)
 							found = f;
 				}
 				catch(InvalidOperationException)

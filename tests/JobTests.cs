@@ -26,7 +26,7 @@ namespace InternalInstantMessenger.Tests
 			Assert.True(App.WaitUntil(() =>
 			{
 				foreach(ConversationForm c in App.Iimc.Conversations.ToArray())
-					if(c.Target == friend && c.Visible)
+					if(c.Target == friend && c.Visible && c.IsHandleCreated)
 						form = c;
 				return form != null;
 			}));
@@ -75,9 +75,13 @@ namespace InternalInstantMessenger.Tests
 			}));
 			Assert.True(App.WaitUntil(() => App.Dock.Text == "IIM Dock - Tester on " + Dns.GetHostName()));
 			Assert.Equal(ClientInfo.GetPasswordHash("secret"), App.Iimc.Me.PasswordHash);
-			string config = File.ReadAllText("iimtest.xml");
-			Assert.Contains("<ScreenName>Tester</ScreenName>", config);
-			Assert.Contains("<Password>" + ClientInfo.GetPasswordHash("secret") + "</Password>", config);
+			// the dock saves the config once more after retitling
+			Assert.True(App.WaitUntil(() =>
+			{
+				string config = File.ReadAllText("iimtest.xml");
+				return config.Contains("<ScreenName>Tester</ScreenName>")
+					&& config.Contains("<Password>" + ClientInfo.GetPasswordHash("secret") + "</Password>");
+			}));
 		}
 
 		[Fact]
