@@ -161,12 +161,35 @@ namespace InternalInstantMessenger.Tests
 			return text;
 		}
 
+		/// <summary>Another copy's user, as its answers describe it.</summary>
+		public static ClientInfo Peer(string screenName)
+		{
+			return new ClientInfo(screenName, screenName.ToLower(), "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+		}
+
 		public static ClientInfo Friend(string screenName, string ip, StatusLevel status)
 		{
-			ClientInfo c = new ClientInfo(screenName, screenName.ToLower(), "localhost", ip, "", status, Guid.NewGuid());
+			ClientInfo c = Peer(screenName);
+			c.ComputerIP = ip;
+			c.Status = status;
 			Iimc.FriendsList.Add(c);
 			Ui(() => Dock.RefreshFriendsListBox());
 			return c;
+		}
+
+		/// <summary>A friend that is this copy itself, so its own broadcasts update it.</summary>
+		public static ClientInfo Self()
+		{
+			ClientInfo self = Friend("Self", "127.0.0.1", StatusLevel.Offline);
+			self.GUID = Iimc.Me.GUID;
+			Ui(() => Dock.RefreshFriendsListBox());
+			return self;
+		}
+
+		public static void Forget(ClientInfo friend)
+		{
+			Iimc.FriendsList.Remove(friend);
+			Ui(() => Dock.RefreshFriendsListBox());
 		}
 	}
 }

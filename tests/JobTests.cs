@@ -88,7 +88,7 @@ namespace InternalInstantMessenger.Tests
 		public void FindPeers_ListsNewPeersOnceAndAddsTheCheckedOnes()
 		{
 			ClientInfo friend = App.Friend("Already", "127.0.0.1", StatusLevel.Online);
-			ClientInfo peer = new ClientInfo("Peer", "peer", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ClientInfo peer = App.Peer("Peer");
 			App.Toolbar("PeerSearchToolbarButton");
 			AddFriendForm form = (AddFriendForm)App.WaitForForm(f => f is AddFriendForm);
 			App.Click(form, "FindPeersButton_Click");
@@ -179,21 +179,6 @@ namespace InternalInstantMessenger.Tests
 			App.Iimc.RemoveConversation(other);
 		}
 
-		/// <summary>A friend that is this copy itself, so its own broadcasts update it.</summary>
-		private static ClientInfo Self()
-		{
-			ClientInfo self = new ClientInfo("Self", "self", "localhost", "127.0.0.1", "", StatusLevel.Offline, App.Iimc.Me.GUID);
-			App.Iimc.FriendsList.Add(self);
-			App.Ui(() => App.Dock.RefreshFriendsListBox());
-			return self;
-		}
-
-		private static void Forget(ClientInfo friend)
-		{
-			App.Iimc.FriendsList.Remove(friend);
-			App.Ui(() => App.Dock.RefreshFriendsListBox());
-		}
-
 		private static int IconOf(ClientInfo friend)
 		{
 			int index = -1;
@@ -209,7 +194,7 @@ namespace InternalInstantMessenger.Tests
 		[Fact]
 		public void MyStatus_BusyIsSetBroadcastAndAnsweredToPings()
 		{
-			ClientInfo self = Self();
+			ClientInfo self = App.Self();
 			try
 			{
 				App.Ui(() => ((MenuItem)App.Field(App.Dock, "Status_Busy_MenuItem")).PerformClick());
@@ -223,14 +208,14 @@ namespace InternalInstantMessenger.Tests
 			finally
 			{
 				App.Ui(() => ((MenuItem)App.Field(App.Dock, "Status_Online_MenuItem")).PerformClick());
-				Forget(self);
+				App.Forget(self);
 			}
 		}
 
 		[Fact]
 		public void PeerStatusRefresh_MarksOfflineThenTakesTheAnswers()
 		{
-			ClientInfo self = Self();
+			ClientInfo self = App.Self();
 			ClientInfo unresolved = App.Friend("Unresolved", "0.0.0.0", StatusLevel.Online);
 			try
 			{
@@ -245,7 +230,7 @@ namespace InternalInstantMessenger.Tests
 			}
 			finally
 			{
-				Forget(self);
+				App.Forget(self);
 			}
 		}
 

@@ -39,9 +39,7 @@ namespace InternalInstantMessenger.Tests
 		[Fact]
 		public void StatusDatagram_TheListenerReadsWhatTheBroadcastWrites()
 		{
-			// a friend that is this copy itself
-			ClientInfo self = new ClientInfo("Self", "self", "localhost", "", "", StatusLevel.Offline, App.Iimc.Me.GUID);
-			App.Iimc.FriendsList.Add(self);
+			ClientInfo self = App.Self();
 			try
 			{
 				App.Iimc.BroadcastStatusUpdate(UpdateType.Away, "Tester");
@@ -52,7 +50,7 @@ namespace InternalInstantMessenger.Tests
 			}
 			finally
 			{
-				App.Iimc.FriendsList.Remove(self);
+				App.Forget(self);
 			}
 		}
 
@@ -105,8 +103,8 @@ namespace InternalInstantMessenger.Tests
 		[Fact]
 		public void Routing_ByConversationThenBySenderElseANewWindow()
 		{
-			ClientInfo ada = new ClientInfo("Ada", "ada", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
-			ClientInfo cy = new ClientInfo("Cy", "cy", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ClientInfo ada = App.Peer("Ada");
+			ClientInfo cy = App.Peer("Cy");
 			ArrayList members = new ArrayList { App.Iimc.Me, ada, cy };
 			ConversationForm withAda = Open(() => new ConversationForm(ada, App.Iimc.Me, Guid.NewGuid(), App.Iimc));
 			ConversationForm group = Open(() => new ConversationForm(members, App.Iimc.Me, Guid.NewGuid(), App.Iimc));
@@ -123,7 +121,7 @@ namespace InternalInstantMessenger.Tests
 			Assert.Equal(fresh, withAda.ConversationID);
 
 			// otherwise: a new window, opened as a dialog on the windows' own thread
-			ClientInfo stranger = new ClientInfo("Stranger", "str", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ClientInfo stranger = App.Peer("Stranger");
 			Guid other = Guid.NewGuid();
 			Thread listener = new Thread(() => Deliver(new MessageInfo("hello", App.Iimc.Me, stranger, other, false, MessageType.Message)));
 			listener.Start();
@@ -146,8 +144,8 @@ namespace InternalInstantMessenger.Tests
 		[Fact]
 		public void Routing_ARemovalNoticeDropsTheMemberFromTheGroup()
 		{
-			ClientInfo ada = new ClientInfo("Ada", "ada", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
-			ClientInfo cy = new ClientInfo("Cy", "cy", "localhost", "127.0.0.1", "", StatusLevel.Online, Guid.NewGuid());
+			ClientInfo ada = App.Peer("Ada");
+			ClientInfo cy = App.Peer("Cy");
 			ArrayList members = new ArrayList { App.Iimc.Me, ada, cy };
 			ConversationForm group = Open(() => new ConversationForm(members, App.Iimc.Me, Guid.NewGuid(), App.Iimc));
 
