@@ -127,7 +127,12 @@ namespace InternalInstantMessenger.Tests
 			listener.Start();
 			ConversationForm opened = (ConversationForm)App.WaitForForm(f => f is ConversationForm && ((ConversationForm)f).ConversationID == other);
 			Assert.Equal(stranger.GUID, opened.Target.GUID);
-			App.Ui(() => Assert.False(opened.InvokeRequired));
+			App.Ui(() =>
+			{
+				Assert.False(opened.InvokeRequired);
+				// it started minimized, and its Send button is still inside it
+				Assert.True(opened.ClientRectangle.Contains(((Button)App.Field(opened, "SendButton")).Bounds));
+			});
 			Assert.Contains("Stranger says:", App.History(opened));
 			Close(opened);
 			Assert.True(listener.Join(5000));
