@@ -311,6 +311,9 @@ namespace InternalInstantMessenger.Tests
 
 				App.Iimc.SafeMode = false;
 				App.Dock.TopMost = false;
+				App.Dock.Left = Screen.PrimaryScreen.WorkingArea.Right;
+				App.Dock.PositionWindow();
+				Assert.Equal(Screen.PrimaryScreen.WorkingArea.Right, App.Dock.Right);
 				App.Dock.Left = 0;
 			});
 		}
