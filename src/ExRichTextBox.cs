@@ -81,6 +81,7 @@ namespace InternalInstantMessenger
 					rtf.Append(c);
 			}
 			rtf.Append('}');
+			// not through AppendRtf: taking the document back in would end the input with a new line
 			this.Select(this.TextLength, 0);
 			this.SelectedRtf = rtf.ToString();
 		}

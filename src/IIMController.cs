@@ -823,7 +823,7 @@ namespace InternalInstantMessenger
 		/// </summary>
 		public void ProcessNewMessages(Object sender, Event e)
 		{
-			//messages arrive on the listener's thread: the windows are shown and opened on their own
+			//messages arrive on the listener's thread: they are shown, and new windows opened, on the windows' own thread
 			if(ui != null && System.Threading.Thread.CurrentThread != uiThread)
 			{
 				ui.Send(delegate { ProcessNewMessages(sender, e); }, null);

@@ -21,7 +21,6 @@ namespace InternalInstantMessenger.Tests
 		public static string FirstRunMessage;
 		public static string FirstTitle;
 		public static int FirstWidth;
-		public static string Folder;
 
 		private static bool started;
 
@@ -39,9 +38,9 @@ namespace InternalInstantMessenger.Tests
 
 		private static void StartFirstRun()
 		{
-			Folder = Path.Combine(Path.GetTempPath(), "iim-tests-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Folder);
-			Environment.CurrentDirectory = Folder;
+			string folder = Path.Combine(Path.GetTempPath(), "iim-tests-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			Environment.CurrentDirectory = folder;
 			Environment.SetEnvironmentVariable("USERNAME", "iimtest");
 
 			// the dock's width as a previous run left it
