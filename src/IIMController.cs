@@ -911,7 +911,7 @@ namespace InternalInstantMessenger
 						testForm.ProcessNewMessage(inMessage);
 			
 						//Actually show the new conversation
-						testForm.ShowDialog();
+						testForm.Show();
 					}
 				}
 			}

@@ -120,22 +120,23 @@ namespace InternalInstantMessenger.Tests
 			Assert.Contains("by sender", App.History(withAda));
 			Assert.Equal(fresh, withAda.ConversationID);
 
-			// otherwise: a new window, opened as a dialog on the windows' own thread
+			// otherwise: a new window on the windows' own thread, not modal: the listener's thread returns while it is open
 			ClientInfo stranger = App.Peer("Stranger");
 			Guid other = Guid.NewGuid();
 			Thread listener = new Thread(() => Deliver(new MessageInfo("hello", App.Iimc.Me, stranger, other, false, MessageType.Message)));
 			listener.Start();
 			ConversationForm opened = (ConversationForm)App.WaitForForm(f => f is ConversationForm && ((ConversationForm)f).ConversationID == other);
 			Assert.Equal(stranger.GUID, opened.Target.GUID);
+			Assert.True(listener.Join(5000));
 			App.Ui(() =>
 			{
 				Assert.False(opened.InvokeRequired);
+				Assert.False(opened.Modal);
 				// it started minimized, and its Send button is still inside it
 				Assert.True(opened.ClientRectangle.Contains(((Button)App.Field(opened, "SendButton")).Bounds));
 			});
 			Assert.Contains("Stranger says:", App.History(opened));
 			Close(opened);
-			Assert.True(listener.Join(5000));
 
 			// a removal notice for no open conversation opens nothing
 			int open = App.Iimc.Conversations.Count;
