@@ -737,8 +737,16 @@ namespace InternalInstantMessenger
 
 		private void BroadcastStatusUpdateReceived(object sender, Event e)
 		{
-			//the listener's thread hands the list over to the form's thread
-			this.BeginInvoke(new MethodInvoker(this.RefreshFriendsListBox));
+			//the listener's thread hands the list over to the form's thread, once its window
+			//exists; what arrives before then is shown when the form loads
+			if(this.IsHandleCreated)
+				this.BeginInvoke(new MethodInvoker(this.RefreshFriendsListBox));
+		}
+
+		protected override void OnLoad(EventArgs e)
+		{
+			base.OnLoad(e);
+			RefreshFriendsListBox();
 		}
 
 		/// <summary>

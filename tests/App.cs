@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -12,7 +13,8 @@ namespace InternalInstantMessenger.Tests
 {
 	/// <summary>
 	/// The one running copy of the program that the whole test run shares: the listeners bind
-	/// fixed ports. It is started as a user starts it for the first time, in a folder of its own.
+	/// fixed ports. It is started as a user starts it for the first time, then once more, in a
+	/// folder of its own.
 	/// </summary>
 	public static class App
 	{
@@ -21,6 +23,8 @@ namespace InternalInstantMessenger.Tests
 		public static string FirstRunMessage;
 		public static string FirstTitle;
 		public static int FirstWidth;
+		/// <summary>The icon that the dock first shows for the friend kept in Friends.xml.</summary>
+		public static int FirstFriendIcon;
 
 		private static bool started;
 
@@ -32,22 +36,50 @@ namespace InternalInstantMessenger.Tests
 				if(started)
 					return;
 				started = true;
-				StartFirstRun();
+				FirstRunThenStart();
 			}
 		}
 
-		private static void StartFirstRun()
+		[DllImport("libc")]
+		private static extern int unshare(int flags);
+		[DllImport("libc")]
+		private static extern int setns(int fd, int flags);
+		private const int CLONE_NEWNET = 0x40000000;
+
+		/// <summary>
+		/// The first run, then the next start, which is the copy that the tests use, both on one
+		/// thread as the windows' synchronization wants. The first run has a network of its own
+		/// (as the listeners that it starts), so that it leaves the ports to the next start.
+		/// </summary>
+		private static void FirstRunThenStart()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "iim-tests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			Environment.CurrentDirectory = folder;
 			Environment.SetEnvironmentVariable("USERNAME", "iimtest");
 
-			// the dock's width as a previous run left it
+			// the dock's width as a previous run left it, and a friend kept from it
 			new CSettings(true).SaveSetting("IIM", "IIMDock", "Width", 200);
+			Guid early = Guid.NewGuid();
+			File.WriteAllText("Friends.xml", "<Friends><ClientInfo><ScreenName>Early</ScreenName><UserName>early</UserName>"
+				+ "<Password></Password><ComputerName>localhost</ComputerName><GUID>" + early + "</GUID></ClientInfo></Friends>");
 
-			ManualResetEvent ready = new ManualResetEvent(false);
-			Thread ui = new Thread(() => { Dock = new IIMDock(); ready.Set(); Application.Run(Dock); });
+			Thread ui = new Thread(() =>
+			{
+				new Control().Dispose(); // the connection to the display is made on this machine's network
+				using(FileStream network = File.OpenRead("/proc/thread-self/ns/net"))
+				{
+					if(unshare(CLONE_NEWNET) != 0)
+						throw new InvalidOperationException("the first run needs a network of its own");
+					Application.Run(new IIMDock());
+					setns((int)network.SafeFileHandle.DangerousGetHandle(), CLONE_NEWNET);
+				}
+				IIMDock dock = new IIMDock();
+				Iimc = (IIMController)Field(dock, "iimc");
+				AnswerBeforeTheWindowExists(early);
+				Dock = dock;
+				Application.Run(dock);
+			});
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.IsBackground = true;
 			ui.Start();
@@ -60,11 +92,34 @@ namespace InternalInstantMessenger.Tests
 				((TextBox)Field(options, "UserNameTextBox")).Text = "tester";
 				Call(options, "OKButton_Click", null, EventArgs.Empty);
 			}));
-			ready.WaitOne();
-			Iimc = (IIMController)Field(Dock, "iimc");
-			Dock.Invoke((Action)(() => { FirstTitle = Dock.Text; FirstWidth = Dock.Width; }));
+			Form first = WaitForForm(f => f is IIMDock);
+			first.Invoke((Action)(() => ((MenuItem)Field(first, "Exit_MenuItem")).PerformClick()));
+
+			WaitForForm(f => f == Dock);
+			Dock.Invoke((Action)(() =>
+			{
+				FirstTitle = Dock.Text;
+				FirstWidth = Dock.Width;
+				FirstFriendIcon = ((ListView)Field(Dock, "FriendsList")).Items[0].ImageIndex;
+			}));
 			// as Exit does, so the runtime can end the listeners' threads when the run ends
 			AppDomain.CurrentDomain.ProcessExit += (sender, e) => Iimc.ShutdownListeners();
+		}
+
+		/// <summary>The kept friend answers the start's ping as another copy would, before the dock's window exists.</summary>
+		private static void AnswerBeforeTheWindowExists(Guid friend)
+		{
+			byte[] online = new System.Text.UnicodeEncoding().GetBytes(friend.ToString().PadRight(128, ';') + "00Early");
+			System.Net.Sockets.UdpClient peer = new System.Net.Sockets.UdpClient();
+			WaitUntil(() =>
+			{
+				if(((ClientInfo)Iimc.FriendsList[0]).Status == StatusLevel.Online)
+					return true;
+				peer.Send(online, online.Length, "127.0.0.1", 10006);
+				return false;
+			});
+			peer.Close();
+			Thread.Sleep(300); // until the last answer sent has been taken too
 		}
 
 		public static void Ui(Action action)

@@ -49,6 +49,8 @@ namespace InternalInstantMessenger.Tests
 			Assert.Equal("IIM Dock - Tester on " + Dns.GetHostName(), App.FirstTitle);
 			Assert.Equal(7, ((ToolBar)App.Field(App.Dock, "IIMDockToolBar")).Buttons.Count);
 			Assert.Same(App.Iimc.Icons, ((ListView)App.Field(App.Dock, "FriendsList")).SmallImageList);
+			// the friend from Friends.xml, with the status it answered while the dock was starting
+			Assert.Equal(3, App.FirstFriendIcon);
 		}
 
 		[Fact]
