@@ -58,11 +58,11 @@ namespace InternalInstantMessenger.Tests
 			Environment.CurrentDirectory = folder;
 			Environment.SetEnvironmentVariable("USERNAME", "iimtest");
 
-			// the dock's width as a previous run left it, and a friend kept from it
+			// the dock's width as a previous run left it, and a friend kept from it, an element a line as the program writes them
 			new CSettings(true).SaveSetting("IIM", "IIMDock", "Width", 200);
 			Guid early = Guid.NewGuid();
-			File.WriteAllText("Friends.xml", "<Friends><ClientInfo><ScreenName>Early</ScreenName><UserName>early</UserName>"
-				+ "<Password></Password><ComputerName>localhost</ComputerName><GUID>" + early + "</GUID></ClientInfo></Friends>");
+			File.WriteAllText("Friends.xml", "<Friends>\n<ClientInfo>\n<ScreenName>Early</ScreenName>\n<UserName>early</UserName>\n<Password></Password>\n"
+				+ "<ComputerName>localhost</ComputerName>\n<GUID>" + early + "</GUID>\n</ClientInfo>\n</Friends>");
 
 			Thread ui = new Thread(() =>
 			{
