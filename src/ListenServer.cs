@@ -148,18 +148,27 @@ namespace InternalInstantMessenger
 		{
 			TcpPacketizer packetizer = (TcpPacketizer)ar.AsyncState;
 
-			byte[] data = packetizer.EndReceive(ar);
+			try
+			{
+				byte[] data = packetizer.EndReceive(ar);
 
-			MemoryStream ms = new MemoryStream(data);
-			BinaryFormatter formatter = new BinaryFormatter();
-			MessageInfo msginfo = (MessageInfo)formatter.Deserialize(ms);
+				MemoryStream ms = new MemoryStream(data);
+				BinaryFormatter formatter = new BinaryFormatter();
+				formatter.Binder = new PeerTypesBinder();
+				MessageInfo msginfo = (MessageInfo)formatter.Deserialize(ms);
 
-			Event messageEvent = new Event(EventType.MessageEvent);
-			messageEvent.Payload = msginfo;
-			OnNewArrival(this, messageEvent);
+				Event messageEvent = new Event(EventType.MessageEvent);
+				messageEvent.Payload = msginfo;
+				OnNewArrival(this, messageEvent);
 
-			packetizer.Socket.Shutdown(SocketShutdown.Both);
-			packetizer.Socket.Close();
+				packetizer.Socket.Shutdown(SocketShutdown.Both);
+				packetizer.Socket.Close();
+			}
+			catch(Exception e)
+			{
+				log.Error("Exception in receiving a message", e);
+				packetizer.Socket.Close();
+			}
 		}
 		#endregion 
 	}
@@ -195,24 +204,27 @@ namespace InternalInstantMessenger
 		/// </summary>
 		private void Start()
 		{
-			UdpClient listener = new UdpClient(CDLSPORT);
-			IPEndPoint endPoint = new IPEndPoint(IPAddress.Any,0);
+			//a failed receive opens the port again here, not by a new call, so the stack doesn't grow
+			while(!stop)
+			{
+				UdpClient listener = new UdpClient(CDLSPORT);
+				IPEndPoint endPoint = new IPEndPoint(IPAddress.Any,0);
 
-			try
-			{
-				while(!stop) 
+				try
 				{
-					listener.Receive(ref endPoint);
-					if(!stop)
-						SendResponse(endPoint);					
+					while(!stop) 
+					{
+						listener.Receive(ref endPoint);
+						if(!stop)
+							SendResponse(endPoint);					
+					}
+					Console.WriteLine("ClientDiscoveryLsitener Closing");
 				}
-				Console.WriteLine("ClientDiscoveryLsitener Closing");
-			}
-			catch(Exception e)
-			{
-				log.Error("Exception while waiting for broadcasts", e);
-				listener.Close();
-				Start();
+				catch(Exception e)
+				{
+					log.Error("Exception while waiting for broadcasts", e);
+					listener.Close();
+				}
 			}
 		}
 
@@ -234,9 +246,10 @@ namespace InternalInstantMessenger
 		/// <param name="endPoint"></param>
 		private void SendResponse(EndPoint endPoint)
 		{
+			Socket responder = null;
 			try
 			{
-				Socket responder = new Socket(AddressFamily.InterNetwork ,SocketType.Stream , ProtocolType.Tcp);
+				responder = new Socket(AddressFamily.InterNetwork ,SocketType.Stream , ProtocolType.Tcp);
 				
 				IPEndPoint p = (IPEndPoint) endPoint;
 				p.Port = CDALSPORT;
@@ -261,6 +274,8 @@ namespace InternalInstantMessenger
 			catch(Exception e)
 			{
 				log.Error("Exception while sending data to " + endPoint.ToString(), e);
+				if(responder != null)
+					responder.Close();
 			}
 		}
 		#endregion
@@ -322,14 +337,14 @@ namespace InternalInstantMessenger
 		///  
 		private void OnReceive(IAsyncResult ar)
 		{
+			TcpPacketizer packetizer = (TcpPacketizer)ar.AsyncState;
 			try
 			{
-				TcpPacketizer packetizer = (TcpPacketizer)ar.AsyncState;
-
 				byte [] data = packetizer.EndReceive(ar);
 
 				MemoryStream ms = new MemoryStream(data);
 				BinaryFormatter formatter = new BinaryFormatter();
+				formatter.Binder = new PeerTypesBinder();
 				ClientInfo me = (ClientInfo) formatter.Deserialize(ms);
 		
 				packetizer.Socket.Shutdown(SocketShutdown.Both);
@@ -345,6 +360,7 @@ namespace InternalInstantMessenger
 			catch(Exception e)
 			{
 				log.Error("Exception in receiving peer discovery request", e);
+				packetizer.Socket.Close();
 			}
 		}
 		#endregion 
@@ -407,14 +423,14 @@ namespace InternalInstantMessenger
 		/// <param name="ar"></param>
 		private void OnReceive(IAsyncResult ar)
 		{
+			TcpPacketizer packetizer = (TcpPacketizer)ar.AsyncState;
 			try
 			{
-				TcpPacketizer packetizer = (TcpPacketizer)ar.AsyncState;
-
 				byte [] data = packetizer.EndReceive(ar);
 
 				MemoryStream ms = new MemoryStream(data);
 				BinaryFormatter formatter = new BinaryFormatter();
+				formatter.Binder = new PeerTypesBinder();
 				ClientInfo me = (ClientInfo) formatter.Deserialize(ms);
 		
 				packetizer.Socket.Shutdown(SocketShutdown.Both);
@@ -426,6 +442,7 @@ namespace InternalInstantMessenger
 			catch(Exception e)
 			{
 				log.Error("Exception in OnReceive in MiscPackageListener", e);
+				packetizer.Socket.Close();
 			}
 		}
 
@@ -470,93 +487,96 @@ namespace InternalInstantMessenger
 
 		private void Start()
 		{
-			UdpClient listener = new UdpClient(CSUBLSPORT);
-			IPEndPoint endPoint = new IPEndPoint(IPAddress.Any,0);
-
-			try
+			//a failed receive opens the port again here, not by a new call, so the stack doesn't grow
+			while(!stop)
 			{
-                UnicodeEncoding u = new UnicodeEncoding();
+				UdpClient listener = new UdpClient(CSUBLSPORT);
+				IPEndPoint endPoint = new IPEndPoint(IPAddress.Any,0);
 
-				while(!stop) 
+				try
 				{
-					byte[] data = listener.Receive(ref endPoint);
+					UnicodeEncoding u = new UnicodeEncoding();
 
-					string _GUID =  u.GetString(data , 0 , 256);
+					while(!stop) 
+					{
+						byte[] data = listener.Receive(ref endPoint);
+
+						string _GUID =  u.GetString(data , 0 , 256);
                           
 					
-					string buff = "";
-					bool found = false;
-					//searching and checking if there is ';' padding after friend's GUID
-					 int i = 0;
+						string buff = "";
+						bool found = false;
+						//searching and checking if there is ';' padding after friend's GUID
+						 int i = 0;
 	
-					for(; i < 129 && !found; i++)
-					{
-						buff += ';';
-						
-						int j = _GUID.IndexOf(buff, 0, _GUID.Length);
-						
-						if(j != -1) // padding found, cut it off
+						for(; i < 129 && !found; i++)
 						{
-							_GUID = _GUID.Remove(j, _GUID.Length - j);
-							found = true;
+							buff += ';';
+						
+							int j = _GUID.IndexOf(buff, 0, _GUID.Length);
+						
+							if(j != -1) // padding found, cut it off
+							{
+								_GUID = _GUID.Remove(j, _GUID.Length - j);
+								found = true;
+							}
 						}
-					}
 					
-					int updateType = int.Parse(u.GetString(data, 256, 2));
-					int status = int.Parse(u.GetString(data, 258, 2));
-					string screenName = u.GetString(data, 260 , data.Length - 260);
+						int updateType = int.Parse(u.GetString(data, 256, 2));
+						int status = int.Parse(u.GetString(data, 258, 2));
+						string screenName = u.GetString(data, 260 , data.Length - 260);
 
-					if(!stop) //unless server is forced to stop
-					{
-						switch(updateType)
+						if(!stop) //unless server is forced to stop
 						{
-							case 0:
-								foreach(ClientInfo contact in friends)
-								{
-									if(contact.GUID.ToString().Equals(_GUID))
+							switch(updateType)
+							{
+								case 0:
+									foreach(ClientInfo contact in friends)
 									{
-										contact.ComputerIP = endPoint.Address.ToString();
-
-										switch(status)
+										if(contact.GUID.ToString().Equals(_GUID))
 										{
-											case 0:
-												contact.Status = StatusLevel.Online;
-												break;
-											case 1:
-												contact.Status = StatusLevel.Offline;
-												break;
-											case 2:
-												contact.Status = StatusLevel.Away;
-												break;
-											case 3:
-												contact.Status = StatusLevel.Busy;
-												break;
-											case 4:
-												contact.ScreenName = screenName;
-												break;
+											contact.ComputerIP = endPoint.Address.ToString();
+
+											switch(status)
+											{
+												case 0:
+													contact.Status = StatusLevel.Online;
+													break;
+												case 1:
+													contact.Status = StatusLevel.Offline;
+													break;
+												case 2:
+													contact.Status = StatusLevel.Away;
+													break;
+												case 3:
+													contact.Status = StatusLevel.Busy;
+													break;
+												case 4:
+													contact.ScreenName = screenName;
+													break;
+											}
 										}
 									}
+									Event e1 = new Event(EventType.MessageEvent);
+									e1.Payload = "whatever";
+									OnStatusUpdateReceived(this,e1);
+								break;
+								case 2:
+								{
+									Event e2 = new Event(EventType.StatusChange);
+									e2.Payload = "whatever";
+									OnPingRequestReceived(this,e2);
 								}
-								Event e1 = new Event(EventType.MessageEvent);
-								e1.Payload = "whatever";
-								OnStatusUpdateReceived(this,e1);
-							break;
-							case 2:
-							{
-								Event e2 = new Event(EventType.StatusChange);
-								e2.Payload = "whatever";
-								OnPingRequestReceived(this,e2);
+								break;
 							}
-							break;
 						}
 					}
 				}
-			}
-			catch(Exception e)
-			{
-				log.Error("Exception occured while waiting for UDP broadcast.",e);
-				listener.Close();
-				Start();
+				catch(Exception e)
+				{
+					log.Error("Exception occured while waiting for UDP broadcast.",e);
+					listener.Close();
+				}
 			}
 		}
 
@@ -608,5 +628,25 @@ namespace InternalInstantMessenger
 			}
 		}
 		#endregion
+	}
+
+	/// <summary>
+	/// Lets the listeners' binary formatter make only the types that peers send one another: a
+	/// message, a peer's client info and what they hold. Any other type in a stream is refused.
+	/// </summary>
+	public class PeerTypesBinder : System.Runtime.Serialization.SerializationBinder
+	{
+		private static readonly Type[] peerTypes = { typeof(MessageInfo), typeof(ClientInfo), typeof(StatusLevel),
+			typeof(MessageType), typeof(ArrayList), typeof(Guid) };
+
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			foreach(Type t in peerTypes)
+			{
+				if(t.FullName == typeName)
+					return t;
+			}
+			throw new System.Runtime.Serialization.SerializationException("Peers never send a " + typeName);
+		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using log4net;
 using System.Reflection;
@@ -15,6 +16,9 @@ namespace InternalInstantMessenger
 		private InternalAsyncResult m_AsyncResult;
 
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+		/// <summary>The longest message body taken from a peer, in bytes.</summary>
+		public const int MaxMessageLength = 16 * 1024 * 1024;
 
 		internal class InternalAsyncResult : IAsyncResult
 		{
@@ -86,10 +90,11 @@ namespace InternalInstantMessenger
 
 		public byte[] EndReceive(IAsyncResult ar)
 		{
-			// if got exception log the exception.
+			// if got exception log the exception, and pass it on: the buffer holds no whole message.
 			if (m_Exception!=null)
 			{
 				log.Error("Exception in Ending receive", m_Exception);
+				throw m_Exception;
 			}
 			return m_MessageBuffer;
 		}
@@ -101,6 +106,7 @@ namespace InternalInstantMessenger
 				int CountRead = m_Socket.EndReceive(ar);
 				if (CountRead == 0)
 				{
+					m_Exception = new EndOfStreamException("The peer closed the connection before a whole message arrived");
 					m_AsyncResult.Callback(m_AsyncResult);
 					return;
 				}
@@ -113,6 +119,8 @@ namespace InternalInstantMessenger
 				else
 				{
 					int MsgLength = (m_LengthBuffer[3]<<24) + (m_LengthBuffer[2]<<16) + (m_LengthBuffer[1]<<8) + m_LengthBuffer[0];
+					if (MsgLength > MaxMessageLength)
+						throw new InvalidDataException("A message of " + MsgLength + " bytes is longer than a peer sends");
 					m_MessageBuffer = new byte[checked((uint)MsgLength)];
 					m_Offset = 0;
 					m_Socket.BeginReceive(m_MessageBuffer, 0, m_MessageBuffer.Length, SocketFlags.None,
@@ -135,6 +143,7 @@ namespace InternalInstantMessenger
 				int read = m_Socket.EndReceive(ar);
 				if (read == 0)
 				{
+					m_Exception = new EndOfStreamException("The peer closed the connection before a whole message arrived");
 					m_AsyncResult.Callback(m_AsyncResult);
 					return;
 				}

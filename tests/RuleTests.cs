@@ -54,15 +54,21 @@ namespace InternalInstantMessenger.Tests
 			}
 		}
 
-		[Fact]
-		public void Packetizer_AssemblesAMessageThatArrivesInPieces()
+		private static void Connect(out Socket sender, out Socket receiver)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
-			Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			sender.Connect((IPEndPoint)listener.LocalEndpoint);
-			Socket receiver = listener.AcceptSocket();
+			receiver = listener.AcceptSocket();
 			listener.Stop();
+		}
+
+		[Fact]
+		public void Packetizer_AssemblesAMessageThatArrivesInPieces()
+		{
+			Socket sender, receiver;
+			Connect(out sender, out receiver);
 
 			byte[] body = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
 			byte[] received = null;
@@ -78,6 +84,35 @@ namespace InternalInstantMessenger.Tests
 			}
 			Assert.True(done.WaitOne(5000));
 			Assert.Equal(body, received);
+			sender.Close();
+			receiver.Close();
+		}
+
+		[Theory]
+		[InlineData(TcpPacketizer.MaxMessageLength + 1, false, typeof(System.IO.InvalidDataException))] // longer than a peer sends: refused before its body
+		[InlineData(300, true, typeof(System.IO.EndOfStreamException))] // the peer closes after 100 of 300 bytes
+		public void Packetizer_AnOverlongOrCutMessageEndsInAnError(int length, bool cut, Type error)
+		{
+			Socket sender, receiver;
+			Connect(out sender, out receiver);
+			Exception ended = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			TcpPacketizer packetizer = new TcpPacketizer(receiver);
+			packetizer.BeginReceive(ar =>
+			{
+				try { packetizer.EndReceive(ar); }
+				catch(Exception e) { ended = e; }
+				done.Set();
+			}, null);
+
+			sender.Send(BitConverter.GetBytes(length));
+			if(cut)
+			{
+				sender.Send(new byte[100]);
+				sender.Close();
+			}
+			Assert.True(done.WaitOne(5000));
+			Assert.IsType(error, ended);
 			sender.Close();
 			receiver.Close();
 		}
