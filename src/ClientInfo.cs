@@ -64,22 +64,23 @@ namespace InternalInstantMessenger
 		}
 
 		/// <summary>
-		/// This method hashes a given input with MD5
+		/// This method hashes a given input with PBKDF2 and a random salt; the salt comes first
 		/// </summary>
 		/// <param name="strPlain"></param>
 		/// <returns></returns>
 		public static string GetPasswordHash( string strPlain )
 		{
-			UnicodeEncoding b = new UnicodeEncoding();
-            
-			byte[] clear = b.GetBytes( strPlain );
-		
-			System.Security.Cryptography.MD5 md5 = new MD5CryptoServiceProvider();
+			Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes( strPlain, 16, 10000 );
 			
 			string retVal = "";
 
-			byte[] hash = md5.ComputeHash( clear );
+			byte[] hash = pbkdf2.GetBytes( 20 );
 
+			foreach( byte ab in pbkdf2.Salt )
+			{
+				retVal += string.Format( "{0:x2}", ab );
+			}
+			retVal += ":";
 			foreach( byte ab in hash )
 			{
 				retVal += string.Format( "{0:x2}", ab );
