@@ -196,8 +196,16 @@ namespace InternalInstantMessenger
 
 		private void CloseButton_Click( object sender, System.EventArgs e )
 		{
-			iimc.Cdals.OnNewArrival -= new ListenServer.NewArrival( ProcessNewlyDiscoveredPeers );
 			this.Close();
+		}
+
+		/// <summary>
+		/// However the form is closed, it no longer takes discovery answers.
+		/// </summary>
+		protected override void OnClosed( EventArgs e )
+		{
+			iimc.Cdals.OnNewArrival -= new ListenServer.NewArrival( ProcessNewlyDiscoveredPeers );
+			base.OnClosed( e );
 		}
 
 		private void InitializeComponent()

@@ -302,9 +302,10 @@ namespace InternalInstantMessenger
 				{
 					if(!member.GUID.ToString().Equals(iimc.Me.GUID.ToString()))
 					{
+						Socket socket = null;
 						try
 						{
-							Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+							socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 							socket.Connect(new IPEndPoint(IPAddress.Parse(member.ComputerIP),10002));
 							BinaryFormatter fmt = new BinaryFormatter();
 							MemoryStream stm = new MemoryStream();
@@ -320,6 +321,8 @@ namespace InternalInstantMessenger
 						catch(Exception se)
 						{
 							log.Error("Exception while trying to notify " + member.ComputerIP + " that I'm leaving.",se); 
+							if(socket != null)
+								socket.Close();
 						}
 					}
 				}
@@ -381,10 +384,11 @@ namespace InternalInstantMessenger
 				m = new MessageInfo(message,recip,iimc.Me,this.conversationID, multi,MessageType.Message);
 			}
 
+			Socket socket = null;
 			try
 			{
 				
-				Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 500);
 				socket.Connect(new IPEndPoint(IPAddress.Parse(recip.ComputerIP),10002));
 				BinaryFormatter fmt = new BinaryFormatter();
@@ -402,6 +406,8 @@ namespace InternalInstantMessenger
 			{
 				UpdateConversationDisplayBox("Error", "Your message could not be sent to " + recip.ScreenName + "\n");
 				log.Error("Exception while sending message to " + recip.ComputerIP, ex);
+				if(socket != null)
+					socket.Close();
 			}
 			
 		}
@@ -414,17 +420,17 @@ namespace InternalInstantMessenger
 			packetizer.Socket.Close();
 		}
 
-		private void ConversationDisplayBox_KeyDown(object sender, System.Windows.Forms.KeyEventArgs kea)
+		private void ConversationDisplayBox_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs kea)
 		{
 			/* The idea here is that users won't have to be 
 			 * clicking and going back and forth to continue text entry.
 			 * This is only if someone wants to send a 1-character message.
 			 * The idea is basic functionality.
 			 */
-			if(!kea.Control && !kea.Shift && !kea.Alt)
+			if((Control.ModifierKeys & (Keys.Control | Keys.Alt)) == 0 && !char.IsControl(kea.KeyChar))
 			{
 				MessageInputBox.Select(this.MessageInputBox.Text.Length, 0);
-				this.MessageInputBox.AppendTextAsRtf(kea.KeyData.ToString(), MessageInputBox.SelectionFont);
+				this.MessageInputBox.AppendTextAsRtf(kea.KeyChar.ToString(), MessageInputBox.SelectionFont);
 				this.MessageInputBox.Focus();   
 				this.MessageInputBox.Select();
 				this.MessageInputBox.Select(this.MessageInputBox.Text.Length, 0);
@@ -608,7 +614,8 @@ namespace InternalInstantMessenger
 						// getting rid of the smiley string.
 						try
 						{
-							MessageInputBox.Rtf = MessageInputBox.Rtf.Replace(iimc.Emoticons[x].Str,"");        
+							MessageInputBox.Select(selStart-2, 2);
+							MessageInputBox.SelectedText = "";
 						}
 						catch(Exception ex)
 						{
@@ -751,7 +758,7 @@ namespace InternalInstantMessenger
 			this.ConversationDisplayBox.TabIndex = 2;
 			this.ConversationDisplayBox.Text = "";
 			this.ConversationDisplayBox.TextColor = InternalInstantMessenger.RtfColor.Black;
-			this.ConversationDisplayBox.KeyDown += new System.Windows.Forms.KeyEventHandler(this.ConversationDisplayBox_KeyDown);
+			this.ConversationDisplayBox.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.ConversationDisplayBox_KeyPress);
 			this.ConversationDisplayBox.LinkClicked += new System.Windows.Forms.LinkClickedEventHandler(this.ConversationDisplayBox_LinkClicked);
 			// 
 			// InviteOthersButton

@@ -183,8 +183,9 @@ namespace InternalInstantMessenger
 				case PlatformID.Win32NT:
 					switch (OSInfo.Version.Major) 
 					{
-						//Windows 5.0+ (2000, XP)
+						//Windows 5.0+ (2000, XP and later)
 						case 5:
+						default:
 							opacityEnabled = true;
 							advancedFlashing = true;
 							break;
@@ -461,14 +462,25 @@ namespace InternalInstantMessenger
 		public void DiscoverPeers()
 		{
 			BroadcastClient client = new BroadcastClient();
-			client.Connect(new IPAddress(IPAddress.Broadcast.Address), 10000);
-			client.SetClientToBrodcastMode();
-			int index = 0;
-			byte[] SendBytes = new byte[900];
-			for (int i = 0; i<6; i++)
-				SendBytes[index++] = 255;
-			client.Send(SendBytes, 900);
-			client.Close();
+			try
+			{
+				client.Connect(new IPAddress(IPAddress.Broadcast.Address), 10000);
+				client.SetClientToBrodcastMode();
+				int index = 0;
+				byte[] SendBytes = new byte[900];
+				for (int i = 0; i<6; i++)
+					SendBytes[index++] = 255;
+				client.Send(SendBytes, 900);
+			}
+			//Catch all exceptions
+			catch (Exception e)
+			{
+				log.Error("Exception while sending broadcast peer discovery", e);
+			}
+			finally
+			{
+				client.Close();
+			}
 		}
 
 		/// <summary>
@@ -554,6 +566,7 @@ namespace InternalInstantMessenger
 		/// <returns>A bool indicating success or failure of loading local config.</returns>
 		public bool LoadConfig()
 		{
+			FileStream fs = null;
 			//Try and catch exceptions
 			try
 			{
@@ -569,7 +582,7 @@ namespace InternalInstantMessenger
 				}
 
 				//Open the file and setup the XML reader
-				FileStream fs = new FileStream(fileName, FileMode.Open);
+				fs = new FileStream(fileName, FileMode.Open);
 				Console.WriteLine("Opened Config.xml for reading.");
 				XmlTextReader reader = new XmlTextReader(fs);
 				reader.XmlResolver = null;
@@ -626,6 +639,8 @@ namespace InternalInstantMessenger
 			catch (Exception e)
 			{
 				log.Error("Exception while loading user configuration", e);
+				if (fs != null)
+					fs.Close();
 				return false;
 			}
 
@@ -701,6 +716,7 @@ namespace InternalInstantMessenger
 		public void LoadFriends()
 		{
 			ClientInfo c = new ClientInfo();
+			FileStream fs = null;
 			//Try and catch exceptions
 			try
 			{
@@ -714,7 +730,7 @@ namespace InternalInstantMessenger
 				}
 
 				//Open the file and setup the XML reader
-				FileStream fs = new FileStream(fileName, FileMode.Open);
+				fs = new FileStream(fileName, FileMode.Open);
 				XmlTextReader reader = new XmlTextReader(fs);
 				reader.XmlResolver = null;
 
@@ -770,6 +786,8 @@ namespace InternalInstantMessenger
 				//Catch all exceptions
 			catch (Exception e)
 			{
+				if (fs != null)
+					fs.Close();
 				//If something goes wrong let the user know
 				MessageBox.Show("Something went splat: " + e.ToString() + "", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				log.Error("Exception while loading friends list.", e);

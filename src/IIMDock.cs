@@ -64,6 +64,8 @@ namespace InternalInstantMessenger
 		private int desiredWidth;
 		private int desiredHeight;
 		private ArrayList friends;
+		/// <summary>Whether the user status timer last found the desktop locked.</summary>
+		private bool desktopLocked;
 
 
 
@@ -102,6 +104,7 @@ namespace InternalInstantMessenger
 				this.desiredOpacity = settings.GetSetting("IIM", "IIMDock", "Opacity", this.Opacity);
 				this.Opacity = this.desiredOpacity;
 				this.TopMost = settings.GetSetting("IIM", "IIMDock", "AlwaysOnTop", this.TopMost);
+				this.AlwaysOnTop_MenuItem.Checked = this.TopMost;
 				//load safemode setting
 				this.iimc.SafeMode = settings.GetSetting("IIM", "IIMDock", "SafeMode", this.iimc.SafeMode);
 				//Message arrival sounds
@@ -432,7 +435,8 @@ namespace InternalInstantMessenger
 					}
 					else
 					{
-						if (iimc.Me.Status == StatusLevel.Away) 
+						//not while the desktop is locked, which keeps the user away
+						if (iimc.Me.Status == StatusLevel.Away && !desktopLocked) 
 						{
 							iimc.Me.Status = StatusLevel.Online;
 							//broadcast
@@ -455,7 +459,8 @@ namespace InternalInstantMessenger
 				{
 					Desktop desk = new Desktop();
 					desk.Open("Default");
-					if(desk.Show() == false) 
+					desktopLocked = desk.Show() == false;
+					if(desktopLocked && iimc.Me.Status != StatusLevel.Away) 
 					{
 						log.Debug("Screen is locked");
 						iimc.Me.Status = StatusLevel.Away;
@@ -537,6 +542,8 @@ namespace InternalInstantMessenger
 			mouseTimer = new System.Timers.Timer(500);
 			//stuff that shit in the approp. hanbdle
 			mouseTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnMouseTimer);
+			//on the form's thread, since it fades the form
+			mouseTimer.SynchronizingObject = this;
 			//start that sucker up!
 			mouseTimer.Start();
 			//set timer for frinds ping
@@ -854,13 +861,13 @@ namespace InternalInstantMessenger
 				int iSelectedIndex = FriendsList.SelectedIndices.Count;
 				if (iSelectedIndex > 0)
 				{
-					// Removal matches on screen name, not GUID. It removes only the first matching
-					// friend from the shared list that Startup got from iimc.FriendsList.
+					// Removal matches on the GUID in Tag. It removes the friend from the shared
+					// list that Startup got from iimc.FriendsList.
 					ListViewItem lvItem = FriendsList.Items[FriendsList.SelectedIndices[0]];
 				
 					foreach (ClientInfo c in iimc.FriendsList)
 					{
-						if (c.ScreenName.Equals(lvItem.Text))
+						if (c.GUID == (Guid)lvItem.Tag)
 						{
 							FriendsList.Items.Remove(lvItem);
 							log.Debug(String.Format("# of contacts in friends: {0} BEFORE removal", this.friends.Count));
@@ -889,8 +896,10 @@ namespace InternalInstantMessenger
 				{
 					components.Dispose();
 				}
-				// fucking shut this timer off
+				// fucking shut these timers off
 				mouseTimer.Stop();
+				refreshTimer.Stop();
+				userStatusTimer.Stop();
 
 			}
 			base.Dispose( disposing );
@@ -1183,7 +1192,7 @@ namespace InternalInstantMessenger
 			while (this.Opacity < 1.0)
 			{
 				this.Opacity = this.Opacity + .05;
-				//don't let this thread take all the cpu, otherwise form will lock while fading
+				//let each step show: the fade runs on the form's thread
 				Thread.Sleep(25);
 			}
 			//make sure it's complete
@@ -1201,7 +1210,7 @@ namespace InternalInstantMessenger
 			while (this.Opacity > desiredOpacity)
 			{
 				this.Opacity = this.Opacity - .05;
-				//don't let this thread take all the cpu, otherwise form will lock while fading
+				//let each step show: the fade runs on the form's thread
 				Thread.Sleep(25);
 			}
 			//make sure it's complete
@@ -1291,7 +1300,7 @@ namespace InternalInstantMessenger
 		}
 
 		/// <summary>
-		/// The lookup is by screen name. With no match, the tooltip shows the fields of an empty
+		/// The lookup is by the GUID in Tag. With no match, the tooltip shows the fields of an empty
 		/// ClientInfo.
 		/// </summary>
 		private void FriendsList_SelectedIndexChanged(object sender, System.EventArgs e)
@@ -1304,7 +1313,7 @@ namespace InternalInstantMessenger
 				
 				foreach (ClientInfo c in iimc.FriendsList)
 				{
-					if (c.ScreenName.Equals(lvItem.Text))
+					if (c.GUID == (Guid)lvItem.Tag)
 					{
 						cWho = c;
 						break;

@@ -119,7 +119,7 @@ namespace InternalInstantMessenger
 				
 				foreach(ClientInfo contact in iimc.FriendsList)
 				{
-					if(contact.ScreenName.Equals(li.Text))
+					if(contact.GUID == (Guid)li.Tag)
 					{
 						if(members.Count == 0)
 						{

@@ -45,7 +45,10 @@ namespace InternalInstantMessenger
                     // Passing -1 for both sizes asks Windows to trim this process's working set as
                     // far as it can. The platform check admits every NT-based Windows, not one
                     // release.
-                    SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle,-1,-1);                
+                    using (Process current = Process.GetCurrentProcess())
+                    {
+                        SetProcessWorkingSetSize(current.Handle,-1,-1);
+                    }
                 } 
                 // This figure covers only the managed heap, so trimming the working set does not
                 // lower it.

@@ -76,13 +76,15 @@ namespace InternalInstantMessenger.Tests
 				App.Call(options, "OKButton_Click", null, EventArgs.Empty);
 			}));
 			Assert.True(App.WaitUntil(() => App.Dock.Text == "IIM Dock - Tester on " + Dns.GetHostName()));
-			Assert.Equal(ClientInfo.GetPasswordHash("secret"), App.Iimc.Me.PasswordHash);
+			// salted: the same password never hashes alike twice
+			string hash = App.Iimc.Me.PasswordHash;
+			Assert.DoesNotContain("secret", hash);
+			Assert.NotEqual(ClientInfo.GetPasswordHash("secret"), hash);
 			// the dock saves the config once more after retitling
 			Assert.True(App.WaitUntil(() =>
 			{
 				string config = File.ReadAllText("iimtest.xml");
-				return config.Contains("<ScreenName>Tester</ScreenName>")
-					&& config.Contains("<Password>" + ClientInfo.GetPasswordHash("secret") + "</Password>");
+				return config.Contains("<ScreenName>Tester</ScreenName>") && config.Contains("<Password>" + hash + "</Password>");
 			}));
 		}
 
@@ -119,7 +121,10 @@ namespace InternalInstantMessenger.Tests
 			Thread.Sleep(500);
 			App.UiAsync(() => App.Call(form, "AddToFriendsButton_Click", null, EventArgs.Empty));
 			Assert.Equal("No Contacts to add.", App.CloseMessageBox());
-			App.Click(form, "CloseButton_Click");
+			// closed with the window's close box, it takes no more answers
+			form.Invoke((Action)(() => form.Close()));
+			Delegate answers = (Delegate)App.Field(App.Iimc.Cdals, "OnNewArrival");
+			Assert.True(answers == null || answers.GetInvocationList().All(d => d.Target != form));
 		}
 
 		[Fact]
@@ -138,12 +143,36 @@ namespace InternalInstantMessenger.Tests
 			StatusBar status = (StatusBar)App.Field(form, "statusBar");
 			Assert.True(App.WaitUntil(() => status.Text.StartsWith("Last message received at")));
 			Assert.EndsWith("Tester says:\nhello bob", App.History(form).TrimEnd());
+
+			// what a peer never sends is not made, and the listener takes the next message
+			System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork,
+				System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+			socket.Connect(IPAddress.Loopback, 10002);
+			MemoryStream stream = new MemoryStream();
+			new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(stream, new NotAMessage());
+			new TcpPacketizer(socket).Send(stream.ToArray());
+			Send(form, "still there");
+			Assert.True(App.WaitUntil(() => App.History(form).Split(new[] { "still there" }, StringSplitOptions.None).Length == 3));
+			Assert.False(NotAMessage.Made);
+			socket.Close();
 			form.Invoke((Action)(() => form.Close()));
 
 			ConversationForm lost = OpenConversationWith(App.Friend("Gone", "", StatusLevel.Online));
 			Send(lost, "anyone?");
 			Assert.Contains("Your message could not be sent to Gone", App.History(lost));
 			lost.Invoke((Action)(() => lost.Close()));
+		}
+
+		[Serializable]
+		private class NotAMessage
+		{
+			public static bool Made;
+
+			[OnDeserialized]
+			private void Deserialized(StreamingContext context)
+			{
+				Made = true;
+			}
 		}
 
 		[Fact]
@@ -328,8 +357,10 @@ namespace InternalInstantMessenger.Tests
 			RichTextBox input = (RichTextBox)App.Field(form, "MessageInputBox");
 			form.Invoke((Action)(() =>
 			{
-				App.Call(form, "ConversationDisplayBox_KeyDown", null, new KeyEventArgs(Keys.K));
-				Assert.Equal("K", input.Text);
+				App.Call(form, "ConversationDisplayBox_KeyPress", null, new KeyPressEventArgs('k'));
+				App.Call(form, "ConversationDisplayBox_KeyPress", null, new KeyPressEventArgs(' '));
+				App.Call(form, "ConversationDisplayBox_KeyPress", null, new KeyPressEventArgs('\b'));
+				Assert.Equal("k ", input.Text);
 
 				// typed one key at a time
 				input.Text = "hi ";
