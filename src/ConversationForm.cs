@@ -306,7 +306,7 @@ namespace InternalInstantMessenger
 						try
 						{
 							socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-							socket.Connect(new IPEndPoint(IPAddress.Parse(member.ComputerIP),10002));
+							socket.Connect(new IPEndPoint(IPAddress.Parse(member.ComputerIP),ListenServer.MLSPORT));
 							BinaryFormatter fmt = new BinaryFormatter();
 							MemoryStream stm = new MemoryStream();
 							System.Byte[] abData;
@@ -390,7 +390,7 @@ namespace InternalInstantMessenger
 				
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 500);
-				socket.Connect(new IPEndPoint(IPAddress.Parse(recip.ComputerIP),10002));
+				socket.Connect(new IPEndPoint(IPAddress.Parse(recip.ComputerIP),ListenServer.MLSPORT));
 				BinaryFormatter fmt = new BinaryFormatter();
 				MemoryStream stm = new MemoryStream();
 				System.Byte[] abData;

@@ -347,7 +347,7 @@ namespace InternalInstantMessenger
 				BroadcastClient client = new BroadcastClient();
 			
 				//Send the encoded string
-				client.Connect(new IPAddress(IPAddress.Broadcast.Address), 10006);
+				client.Connect(IPAddress.Broadcast, ListenServer.CSUBLSPORT);
 				client.SetClientToBrodcastMode();			
 				client.Send(sendBytes, sendBytes.Length);
 				client.Close();
@@ -394,7 +394,7 @@ namespace InternalInstantMessenger
 				BroadcastClient client = new BroadcastClient();
 			
 				//Send the encoded string
-				client.Connect(new IPAddress(IPAddress.Broadcast.Address), 10006);
+				client.Connect(IPAddress.Broadcast, ListenServer.CSUBLSPORT);
 				client.SetClientToBrodcastMode();			
 				client.Send(sendBytes, sendBytes.Length);
 				client.Close();
@@ -444,7 +444,7 @@ namespace InternalInstantMessenger
 			try
 			{
 				BroadcastClient client = new BroadcastClient();
-				client.Connect(IPAddress.Parse(ip), 10006);
+				client.Connect(IPAddress.Parse(ip), ListenServer.CSUBLSPORT);
 				client.Send(sendBytes, sendBytes.Length);
 				client.Close();
 			}
@@ -464,7 +464,7 @@ namespace InternalInstantMessenger
 			BroadcastClient client = new BroadcastClient();
 			try
 			{
-				client.Connect(new IPAddress(IPAddress.Broadcast.Address), 10000);
+				client.Connect(IPAddress.Broadcast, ListenServer.CDLSPORT);
 				client.SetClientToBrodcastMode();
 				int index = 0;
 				byte[] SendBytes = new byte[900];
