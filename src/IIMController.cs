@@ -294,8 +294,8 @@ namespace InternalInstantMessenger
 			//Try and catch exceptions
 			try
 			{
-				int state = 0;
-				int msgtype = 0;
+				int packageType = (int)PackageType.StatusUpdate;
+				int updateType = 0;
 				//UnicodeEncoding is used because it is minimum 2 bytes per character, 
 				//byte-swapped, and isn't dependant on ANSI code pages.
 				UnicodeEncoding ByteEncoder = new UnicodeEncoding();
@@ -304,45 +304,42 @@ namespace InternalInstantMessenger
 				{
 					//If they indicated online update state accordingly
 					case UpdateType.Online:
-						msgtype=0;
+						updateType=(int)UpdateType.Online;
 						break;
 					//If they indicated offline update state accordingly
 					case UpdateType.Offline:
-						msgtype=1;
+						updateType=(int)UpdateType.Offline;
 						break;
 					//If they indicated away update state accordingly
 					case UpdateType.Away:
-						msgtype=2;
+						updateType=(int)UpdateType.Away;
 						break;
 					//If they indicated busy update state accordingly
 					case UpdateType.Busy:
-						msgtype=3;
+						updateType=(int)UpdateType.Busy;
 						break;
 					//If they indicated screen name update state accordingly
 					case UpdateType.ScreenName:
-						msgtype=4;
+						updateType=(int)UpdateType.ScreenName;
 						break;
 				}
 
 				//Construct the GUID string that will fill the first 128 bytes of the message
-				String temp = me.GUID.ToString();
-				while (temp.Length < 128)
-					temp += ";";
+				String datagram = me.GUID.ToString();
+				while (datagram.Length < 128)
+					datagram += ";";
 
-				//Append the status to the new string
-				temp += state;
+				//Append the package type to the new string
+				datagram += packageType;
 
-				//Append the type to the new string
-				temp += msgtype;
+				//Append the update type to the new string
+				datagram += updateType;
 				
 				//Append the info to the new string
-				temp += data;
+				datagram += data;
 
-				//Setup the string
-				string NewMessage = temp;
-			
 				//Encode the string
-				Byte[] sendBytes = ByteEncoder.GetBytes(NewMessage);
+				Byte[] sendBytes = ByteEncoder.GetBytes(datagram);
 			
 				BroadcastClient client = new BroadcastClient();
 			
@@ -365,30 +362,27 @@ namespace InternalInstantMessenger
 		/// </summary>
 		public void Ping()
 		{
-			int state = 2;
-			int msgtype = 0;
+			int packageType = (int)PackageType.Ping;
+			int updateType = 0;
 			
 			UnicodeEncoding ByteEncoder = new UnicodeEncoding();				
 			
 			//Construct the GUID string that will fill the first 128 bytes of the message
-			String temp = me.GUID.ToString();
-			while (temp.Length < 128)
-				temp += ";";
+			String datagram = me.GUID.ToString();
+			while (datagram.Length < 128)
+				datagram += ";";
 
-			//Append the status to the new string
-			temp += state;
+			//Append the package type to the new string
+			datagram += packageType;
 
-			//Append the type to the new string
-			temp += msgtype;
+			//Append the update type to the new string
+			datagram += updateType;
 				
 			//This is a ping so append noData
-			temp += "NoData";
+			datagram += "NoData";
 
-			//Setup the string
-			string NewMessage = temp;
-			
 			//Encode the string
-			Byte[] sendBytes = ByteEncoder.GetBytes(NewMessage);
+			Byte[] sendBytes = ByteEncoder.GetBytes(datagram);
 			try
 			{
 				BroadcastClient client = new BroadcastClient();
@@ -413,32 +407,29 @@ namespace InternalInstantMessenger
 		/// <param name="ip">IP string in "x.x.x.x" or "xxx.xxx.xxx.xxx" format</param>
 		public void Ping(string ip)
 		{
-			int state = 2;
-			int msgtype = 0;
+			int packageType = (int)PackageType.Ping;
+			int updateType = 0;
 			
 			//UnicodeEncoding is used because it is minimum 2 bytes per character, 
 			//byte-swapped, and isn't dependant on ANSI code pages.
 			UnicodeEncoding ByteEncoder = new UnicodeEncoding();
 			
 			//Construct the GUID string that will fill the first 128 bytes of the message
-			String temp = me.GUID.ToString();
-			while (temp.Length < 128)
-				temp += ";";
+			String datagram = me.GUID.ToString();
+			while (datagram.Length < 128)
+				datagram += ";";
 
-			//Append the status to the new string
-			temp += state;
+			//Append the package type to the new string
+			datagram += packageType;
 
-			//Append the type to the new string
-			temp += msgtype;
+			//Append the update type to the new string
+			datagram += updateType;
 				
 			//This is a ping so append noData
-			temp += "NoData";
+			datagram += "NoData";
 
-			//Setup the string
-			string NewMessage = temp;
-			
 			//Encode the string
-			Byte[] sendBytes = ByteEncoder.GetBytes(NewMessage);
+			Byte[] sendBytes = ByteEncoder.GetBytes(datagram);
 			//Send the encoded string
 
 			try

@@ -501,7 +501,7 @@ namespace InternalInstantMessenger
 					{
 						byte[] data = listener.Receive(ref endPoint);
 
-						string _GUID =  u.GetString(data , 0 , 256);
+						string senderGuid =  u.GetString(data , 0 , 256);
                           
 					
 						string buff = "";
@@ -513,45 +513,45 @@ namespace InternalInstantMessenger
 						{
 							buff += ';';
 						
-							int j = _GUID.IndexOf(buff, 0, _GUID.Length);
+							int j = senderGuid.IndexOf(buff, 0, senderGuid.Length);
 						
 							if(j != -1) // padding found, cut it off
 							{
-								_GUID = _GUID.Remove(j, _GUID.Length - j);
+								senderGuid = senderGuid.Remove(j, senderGuid.Length - j);
 								found = true;
 							}
 						}
 					
-						int updateType = int.Parse(u.GetString(data, 256, 2));
-						int status = int.Parse(u.GetString(data, 258, 2));
+						int packageType = int.Parse(u.GetString(data, 256, 2));
+						int updateType = int.Parse(u.GetString(data, 258, 2));
 						string screenName = u.GetString(data, 260 , data.Length - 260);
 
 						if(!stop) //unless server is forced to stop
 						{
-							switch(updateType)
+							switch((PackageType)packageType)
 							{
-								case 0:
+								case PackageType.StatusUpdate:
 									foreach(ClientInfo contact in friends)
 									{
-										if(contact.GUID.ToString().Equals(_GUID))
+										if(contact.GUID.ToString().Equals(senderGuid))
 										{
 											contact.ComputerIP = endPoint.Address.ToString();
 
-											switch(status)
+											switch((UpdateType)updateType)
 											{
-												case 0:
+												case UpdateType.Online:
 													contact.Status = StatusLevel.Online;
 													break;
-												case 1:
+												case UpdateType.Offline:
 													contact.Status = StatusLevel.Offline;
 													break;
-												case 2:
+												case UpdateType.Away:
 													contact.Status = StatusLevel.Away;
 													break;
-												case 3:
+												case UpdateType.Busy:
 													contact.Status = StatusLevel.Busy;
 													break;
-												case 4:
+												case UpdateType.ScreenName:
 													contact.ScreenName = screenName;
 													break;
 											}
@@ -561,7 +561,7 @@ namespace InternalInstantMessenger
 									e1.Payload = "whatever";
 									OnStatusUpdateReceived(this,e1);
 								break;
-								case 2:
+								case PackageType.Ping:
 								{
 									Event e2 = new Event(EventType.StatusChange);
 									e2.Payload = "whatever";
