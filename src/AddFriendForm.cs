@@ -42,8 +42,7 @@ namespace InternalInstantMessenger
 			this.friendsList = friendsList;
 			this.iimc = iimc;
 
-			ClientDiscoveryAnswerListenServer cdals = iimc.Cdals;
-			cdals.OnNewArrival += new ListenServer.NewArrival( ProcessNewlyDiscoveredPeers );
+			iimc.Cdals.OnNewArrival += new ListenServer.NewArrival( ProcessNewlyDiscoveredPeers );
 		}
 
 		private void UpdateKnownContactListBox()

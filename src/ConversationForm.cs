@@ -230,11 +230,11 @@ namespace InternalInstantMessenger
 
 				foreach(ClientInfo member in message.Members)
 				{
-					foreach(ClientInfo memui in members)
+					foreach(ClientInfo existing in members)
 					{
-						if(memui.GUID.ToString().Equals(member.GUID.ToString()))
+						if(existing.GUID.ToString().Equals(member.GUID.ToString()))
 						{
-							add=true || add;
+							add=true;
 						}
 					}
 
@@ -272,11 +272,11 @@ namespace InternalInstantMessenger
 		{
 			log.Debug("Remove member = " + member.UserName);
 			int i =0;
-			foreach(ClientInfo memui in members)
+			foreach(ClientInfo existing in members)
 			{
-				if(memui.GUID.ToString().Equals(member.GUID.ToString()))
+				if(existing.GUID.ToString().Equals(member.GUID.ToString()))
 				{
-					log.Debug("Found Member to remove = " + memui.UserName);
+					log.Debug("Found Member to remove = " + existing.UserName);
 					log.Debug("About the remove member " + ((ClientInfo)members[i]).UserName);
 					members.RemoveAt(i);
 					break;
@@ -312,7 +312,7 @@ namespace InternalInstantMessenger
 							System.Byte[] abData;
 							fmt.Serialize(stm, m);
 							abData = new byte[stm.Length];
-							stm.Seek(0, 0);
+							stm.Seek(0, SeekOrigin.Begin);
 							stm.Read(abData, 0, abData.Length);
 
 							TcpPacketizer packetizer = new TcpPacketizer(socket);
@@ -396,7 +396,7 @@ namespace InternalInstantMessenger
 				System.Byte[] abData;
 				fmt.Serialize(stm, m);
 				abData = new byte[stm.Length];
-				stm.Seek(0, 0);
+				stm.Seek(0, SeekOrigin.Begin);
 				stm.Read(abData, 0, abData.Length);
 
 				TcpPacketizer packetizer = new TcpPacketizer(socket);
@@ -601,16 +601,15 @@ namespace InternalInstantMessenger
 
 		private void MessageInputBox_TextChanged(object sender, System.EventArgs e)
 		{
-			string strRTF = MessageInputBox.Text;
-			if(strRTF.Length > 1)
+			string text = MessageInputBox.Text;
+			if(text.Length > 1)
 			{
 				for (int x = 0; x < iimc.Emoticons.Length; x++)
 				{
 					// length is at least two.
 					int selStart = MessageInputBox.SelectionStart;
-					if(selStart >= 2 && strRTF.Substring(selStart-2,2).Equals(iimc.Emoticons[x].Str))
+					if(selStart >= 2 && text.Substring(selStart-2,2).Equals(iimc.Emoticons[x].Str))
 					{
-						int found  = MessageInputBox.Rtf.IndexOf(iimc.Emoticons[x].Str);  
 						// getting rid of the smiley string.
 						try
 						{

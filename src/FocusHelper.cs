@@ -29,9 +29,9 @@ namespace InternalInstantMessenger
 			}
 			// Walks descendants depth-first and returns at the first one reporting focus; each
 			// visited control logs its own checks.
-			foreach (Control control2 in control.Controls)
+			foreach (Control child in control.Controls)
 			{
-				if (InternalInstantMessenger.FocusHelper.HasFocus(control2))
+				if (HasFocus(child))
 				{
 					return true;
 				}

@@ -176,8 +176,7 @@ namespace InternalInstantMessenger
 		private void DetermineGraphicCapabilities()
 		{
 			OperatingSystem OSInfo = Environment.OSVersion;
-			PlatformID PlatformType = OSInfo.Platform;
-			switch(PlatformType)
+			switch(OSInfo.Platform)
 			{
 				//Windows NT family, determine which:
 				case PlatformID.Win32NT:
@@ -457,10 +456,9 @@ namespace InternalInstantMessenger
 			{
 				client.Connect(IPAddress.Broadcast, ListenServer.CDLSPORT);
 				client.SetClientToBrodcastMode();
-				int index = 0;
 				byte[] SendBytes = new byte[900];
 				for (int i = 0; i<6; i++)
-					SendBytes[index++] = 255;
+					SendBytes[i] = 255;
 				client.Send(SendBytes, 900);
 			}
 			//Catch all exceptions
@@ -780,7 +778,7 @@ namespace InternalInstantMessenger
 				if (fs != null)
 					fs.Close();
 				//If something goes wrong let the user know
-				MessageBox.Show("Something went splat: " + e.ToString() + "", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show("Something went splat: " + e.ToString(), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				log.Error("Exception while loading friends list.", e);
 			}
 		}
@@ -902,25 +900,25 @@ namespace InternalInstantMessenger
 					//just to control flow again lock incase of oddity while creating convo
 					lock(this)
 					{
-						ConversationForm testForm;
+						ConversationForm newConversation;
 						//Create a conversation with correct name
 						if(inMessage.Multi)
 						{
-							testForm = new ConversationForm(inMessage.Members, me, inMessage.ConversationID, this);
+							newConversation = new ConversationForm(inMessage.Members, me, inMessage.ConversationID, this);
 						}
 						else
 						{
-							testForm = new ConversationForm(inMessage.SenderInfo, me, inMessage.ConversationID, this);
+							newConversation = new ConversationForm(inMessage.SenderInfo, me, inMessage.ConversationID, this);
 						}
 						//Add the new conversation to form
-						addConversation(testForm);
+						addConversation(newConversation);
 
 						//Make it minimized in the system tray and make it receive the first new message that triggered its creation
-						testForm.WindowState=FormWindowState.Minimized;
-						testForm.ProcessNewMessage(inMessage);
+						newConversation.WindowState=FormWindowState.Minimized;
+						newConversation.ProcessNewMessage(inMessage);
 			
 						//Actually show the new conversation
-						testForm.Show();
+						newConversation.Show();
 					}
 				}
 			}

@@ -314,7 +314,7 @@ namespace InternalInstantMessenger
 			return copies;
 		}
 
-		private void IIMIcon_DoubleClick(object sender, EventArgs e)
+		private void IIMIcon_Click(object sender, EventArgs e)
 		{
 			ShowApp();
 		}
@@ -359,8 +359,6 @@ namespace InternalInstantMessenger
 		//this gets executed every time refresharray times out
 		protected void OnRefreshTimer(Object sender, ElapsedEventArgs eea)
 		{
-			bool found;
-
 			foreach(ClientInfo ci in iimc.FriendsList)
 			{
 				//if friend local overwrite image to offline, this will then get overwritten
@@ -368,16 +366,9 @@ namespace InternalInstantMessenger
 	
 				foreach(ListViewItem lvItem in this.FriendsList.Items)
 				{
-					found = false;
-
 					if (ci.GUID == (Guid)lvItem.Tag)
 					{
 						lvItem.ImageIndex = 2;
-						found = true;
-					}
-
-					if (found == true)
-					{
 						break;
 					}
 				}
@@ -467,14 +458,12 @@ namespace InternalInstantMessenger
 						//broadcast
 						iimc.BroadcastStatusUpdate(UpdateType.Away,iimc.Me.GUID.ToString());
 					}
-					desk = null;
 				}
 				catch (Exception e)
 				{
 					log.Error("Exception while checked screen lock.", e);
 				}
 			}
-			osInfo = null;
 		}
 
 		/// <summary>
@@ -634,8 +623,8 @@ namespace InternalInstantMessenger
 		private void OpenConversationForm()
 		{
 			ClientInfo cWho = new ClientInfo();
-			int iSelectedIndex = FriendsList.SelectedIndices.Count;
-			if (iSelectedIndex > 0)
+			int selectedCount = FriendsList.SelectedIndices.Count;
+			if (selectedCount > 0)
 			{
 				ListViewItem lvItem = FriendsList.Items[FriendsList.SelectedIndices[0]];
 				
@@ -830,25 +819,23 @@ namespace InternalInstantMessenger
 
 		private void IIMDockToolBar_ButtonClick(object sender, ToolBarButtonClickEventArgs e)
 		{
-			ToolBarButton Button = e.Button;
-
-			if (Button.Equals(this.SendMessageToolbarButton))
+			if (e.Button.Equals(this.SendMessageToolbarButton))
 			{
 				OpenConversationForm();
 			}
-			else if (Button.Equals(this.PeerSearchToolbarButton))
+			else if (e.Button.Equals(this.PeerSearchToolbarButton))
 			{
 				FindPeers();
 			}
-			else if (Button.Equals(this.ChangeSettingsToolbarButton))
+			else if (e.Button.Equals(this.ChangeSettingsToolbarButton))
 			{
 				ChangeUserName();
 			}
-			else if (Button.Equals(this.CloseApplicationToolbarButton))
+			else if (e.Button.Equals(this.CloseApplicationToolbarButton))
 			{
 				ShutDown();
 			}
-			else if (Button.Equals(this.RequestStatusUpdateToolbarButton)) 
+			else if (e.Button.Equals(this.RequestStatusUpdateToolbarButton)) 
 			{
 				foreach (ClientInfo c in iimc.FriendsList)
 				{
@@ -856,10 +843,10 @@ namespace InternalInstantMessenger
 				}
 				iimc.Ping();
 			}
-			else if (Button.Equals(this.EditFriendsListToolbarButton))
+			else if (e.Button.Equals(this.EditFriendsListToolbarButton))
 			{
-				int iSelectedIndex = FriendsList.SelectedIndices.Count;
-				if (iSelectedIndex > 0)
+				int selectedCount = FriendsList.SelectedIndices.Count;
+				if (selectedCount > 0)
 				{
 					// Removal matches on the GUID in Tag. It removes the friend from the shared
 					// list that Startup got from iimc.FriendsList.
@@ -1053,7 +1040,7 @@ namespace InternalInstantMessenger
 			this.IIMIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("IIMIcon.Icon")));
 			this.IIMIcon.Text = "Internal Instant Messenger";
 			this.IIMIcon.Visible = true;
-			this.IIMIcon.Click += new System.EventHandler(this.IIMIcon_DoubleClick);
+			this.IIMIcon.Click += new System.EventHandler(this.IIMIcon_Click);
 			// 
 			// IIMIconContextMenu
 			// 
@@ -1306,8 +1293,8 @@ namespace InternalInstantMessenger
 		private void FriendsList_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
 			ClientInfo cWho = new ClientInfo();
-			int iSelectedIndex = FriendsList.SelectedIndices.Count;
-			if (iSelectedIndex > 0)
+			int selectedCount = FriendsList.SelectedIndices.Count;
+			if (selectedCount > 0)
 			{
 				ListViewItem lvItem = FriendsList.Items[FriendsList.SelectedIndices[0]];
 				

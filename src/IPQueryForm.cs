@@ -43,12 +43,12 @@ namespace InternalInstantMessenger
 				radiobutton.Text = (string)lables[i];
 				radiobutton.Size = new Size(112,24);
 				radiobutton.Location = new System.Drawing.Point(24,pos);
-				if(i+1 == 1) 
+				if(i == 0) 
 					radiobutton.Checked = true;
 				radioButtons.Add(radiobutton);
 				pos += 24;
 				this.Height += 24;
-				Controls.Add((RadioButton)radioButtons[i]);
+				Controls.Add(radiobutton);
 
 			}
 			this.ResumeLayout(false);

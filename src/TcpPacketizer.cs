@@ -121,7 +121,7 @@ namespace InternalInstantMessenger
 					int MsgLength = (m_LengthBuffer[3]<<24) + (m_LengthBuffer[2]<<16) + (m_LengthBuffer[1]<<8) + m_LengthBuffer[0];
 					if (MsgLength > MaxMessageLength)
 						throw new InvalidDataException("A message of " + MsgLength + " bytes is longer than a peer sends");
-					m_MessageBuffer = new byte[checked((uint)MsgLength)];
+					m_MessageBuffer = new byte[MsgLength];
 					m_Offset = 0;
 					m_Socket.BeginReceive(m_MessageBuffer, 0, m_MessageBuffer.Length, SocketFlags.None,
 						new AsyncCallback(OnReceiveMessage), null);
