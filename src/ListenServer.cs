@@ -345,16 +345,16 @@ namespace InternalInstantMessenger
 				MemoryStream ms = new MemoryStream(data);
 				BinaryFormatter formatter = new BinaryFormatter();
 				formatter.Binder = new PeerTypesBinder();
-				ClientInfo me = (ClientInfo) formatter.Deserialize(ms);
+				ClientInfo peer = (ClientInfo) formatter.Deserialize(ms);
 		
 				packetizer.Socket.Shutdown(SocketShutdown.Both);
 				packetizer.Socket.Close();
 		
 				log.Debug(String.Format("Got a Response from {0} on machine {1} at {2}", 
-					me.UserName, me.ComputerName, me.ComputerIP));
+					peer.UserName, peer.ComputerName, peer.ComputerIP));
 
 				Event e = new Event(EventType.PeerAddRequestEvent);
-				e.Payload = me;
+				e.Payload = peer;
 				OnNewArrival(this,e);
 			}
 			catch(Exception e)
@@ -431,13 +431,13 @@ namespace InternalInstantMessenger
 				MemoryStream ms = new MemoryStream(data);
 				BinaryFormatter formatter = new BinaryFormatter();
 				formatter.Binder = new PeerTypesBinder();
-				ClientInfo me = (ClientInfo) formatter.Deserialize(ms);
+				ClientInfo peer = (ClientInfo) formatter.Deserialize(ms);
 		
 				packetizer.Socket.Shutdown(SocketShutdown.Both);
 				packetizer.Socket.Close();
 		
 				Event e = new Event(EventType.PeerAddRequestEvent);
-				e.Payload= me;
+				e.Payload= peer;
 			}
 			catch(Exception e)
 			{
